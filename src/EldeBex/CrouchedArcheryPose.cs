@@ -19,15 +19,15 @@ internal sealed class CrouchedArcheryPose : MonoBehaviour {
   int layer=-1,lastApplied,lastPublished=-1,poseState,emptyState,crouchState,lastRemoteShot=-1; float oldLayerWeight,nextRemoteRead; bool warned,reported,localShot,slotModified;
   int remotePhase; bool Local=>player && player==Player.m_localPlayer;
   internal bool Ready=>animator && owned && animator.runtimeAnimatorController==owned;
-  internal bool DrawingOverlay=>ArcheryFeatures.OwnCrouch && Local && Ready && sequence.Phase==CrouchBowPhase.Draw;
-  internal static bool Keeping(Player p)=>ArcheryFeatures.OwnCrouch && p && p.GetComponent<CrouchedArcheryPose>() is CrouchedArcheryPose a && a.Ready && a.sequence.Phase!=CrouchBowPhase.None;
+  internal bool DrawingOverlay=>ArcheryFeatures.OwnCrouch && Local && Ready && sequence.Phase==CrouchBowSequence.Aim;
+  internal static bool Keeping(Player p)=>ArcheryFeatures.OwnCrouch && p && p.GetComponent<CrouchedArcheryPose>() is CrouchedArcheryPose a && a.Ready && a.sequence.Phase!=CrouchBowSequence.Idle;
   void Awake(){player=GetComponent<Player>();view=GetComponent<ZNetView>();}
   bool Safe()=>player && !player.IsDead() && !player.IsTeleporting() && !player.IsSwimming() && !player.IsAttached() && !player.InDodge() && !player.IsStaggering() && !player.IsBlocking() && !player.IsFlying() && !player.InBed() && !player.InPlaceMode() && !player.InMinorAction();
   bool Allowed()=>ArcheryPoseRules.Eligible(ArcheryFeatures.OwnCrouch,false,ArcheryFeatures.Bow(player),CrouchField.GetValue(player) is true && true,Safe());
   void FixedUpdate(){UndoAlignment();}
   void Update(){UndoAlignment(); Tick();}
   void LateUpdate(){AlignUpperBody();}
-  internal void AfterCrouchUpdate(){Tick(); if(Local && Ready && ArcheryFeatures.OwnCrouch && Allowed() && (player.IsDrawingBow() || sequence.Phase==CrouchBowPhase.Shot || sequence.Phase==CrouchBowPhase.Recover)) player.GetZAnim().SetBool("crouching",true);}
+  internal void AfterCrouchUpdate(){Tick(); if(Local && Ready && ArcheryFeatures.OwnCrouch && Allowed() && (player.IsDrawingBow() || sequence.Phase==CrouchBowSequence.Recoil || sequence.Phase==CrouchBowSequence.Leaving)) player.GetZAnim().SetBool("crouching",true);}
   internal void Tick() {
     if(!player) return;
     if(ArcheryFeatures.BetterArcheryLoaded){Release();return;}
@@ -37,9 +37,9 @@ internal sealed class CrouchedArcheryPose : MonoBehaviour {
     // blocked so Prepare does not rebind over it until the bow stops drawing.
     if(owned && animator.runtimeAnimatorController!=owned) { blocked=animator.runtimeAnimatorController; Discard(false); sequence.Reset(); Publish(0,false); }
     // A shot already in progress is allowed to finish even after the feature is turned off.
-    if(!ArcheryFeatures.OwnCrouch && sequence.Phase!=CrouchBowPhase.Shot) { Release(); return; }
+    if(!ArcheryFeatures.OwnCrouch && sequence.Phase!=CrouchBowSequence.Recoil) { Release(); return; }
     bool wants,drawing;
-    if(Local){wants=Allowed()||(sequence.Phase==CrouchBowPhase.Shot&&Safe()&&ArcheryFeatures.Bow(player));drawing=Allowed()&&player.IsDrawingBow();if(!player.IsDrawingBow()) blocked=null;}
+    if(Local){wants=Allowed()||(sequence.Phase==CrouchBowSequence.Recoil&&Safe()&&ArcheryFeatures.Bow(player));drawing=Allowed()&&player.IsDrawingBow();if(!player.IsDrawingBow()) blocked=null;}
     else{
       // Remote state is read from the ZDO at most every 0.05 s of unscaled time; a new shot
       // counter only replays the recoil when the published phase is 2 and the pose can be bound.
@@ -49,7 +49,7 @@ internal sealed class CrouchedArcheryPose : MonoBehaviour {
     // it every phase collapses to none and phase 0 is published.
     if(wants&&drawing&&!Ready&&!Prepare())return;if(!Ready){sequence.Reset();Publish(0,false);return;}
     bool shotDone=false;
-    if(sequence.Phase==CrouchBowPhase.Shot){
+    if(sequence.Phase==CrouchBowSequence.Recoil){
       var info=animator.GetCurrentAnimatorStateInfo(layer);
       shotDone=info.shortNameHash==Animator.StringToHash("staff_charge_loop")&&info.normalizedTime>=1;
       // Fallback end of the shot phase: twice the recoil clip plus 0.1 s, never under 0.3 s, e.g.
@@ -110,7 +110,7 @@ internal sealed class CrouchedArcheryPose : MonoBehaviour {
   /// when it changes to limit network traffic.
   /// </summary>
   void Publish(int phase,bool shot=false){if(!Local||!view||!view.IsOwner())return;var z=view.GetZDO();if(z==null)return;if(shot){int n=z.GetInt(ShotKey,0);z.Set(ShotKey,n==int.MaxValue?1:n+1);}if(phase!=lastPublished){lastPublished=phase;z.Set(PhaseKey,phase);}}
-  void KeepBaseCrouch(){if(!Ready||sequence.Phase==CrouchBowPhase.None||!Safe())return;bool crouching=Local?CrouchField.GetValue(player) is bool a&&a:animator.GetBool("crouching");if(!crouching)return;
+  void KeepBaseCrouch(){if(!Ready||sequence.Phase==CrouchBowSequence.Idle||!Safe())return;bool crouching=Local?CrouchField.GetValue(player) is bool a&&a:animator.GetBool("crouching");if(!crouching)return;
     // The base layer is forced back to crouch when its current or incoming state lacks the crouch
     // tag, so the shot does not stand the player up.
     if(Local)player.GetZAnim().SetBool("crouching",true);AnimatorStateInfo info=animator.GetCurrentAnimatorStateInfo(0),next=animator.GetNextAnimatorStateInfo(0);int crouch=Animator.StringToHash("crouch");if((animator.IsInTransition(0)?next.tagHash:info.tagHash)!=crouch) animator.CrossFadeInFixedTime(crouchState,.1f,0);
@@ -132,7 +132,7 @@ internal sealed class CrouchedArcheryPose : MonoBehaviour {
   void StopOverlay(){UndoAlignment();sequence.Reset();if(Ready&&slotModified){int aimHash=Animator.StringToHash("staff_charge_loop");AnimatorStateInfo current=animator.GetCurrentAnimatorStateInfo(layer),next=animator.GetNextAnimatorStateInfo(layer);bool transition=animator.IsInTransition(layer);if(!(transition&&next.shortNameHash!=aimHash&&next.shortNameHash!=Animator.StringToHash("None"))&&(current.shortNameHash==aimHash||transition&&next.shortNameHash==aimHash))animator.Play(emptyState,layer,0);owned[slot.name]=savedSlot;slotModified=false;animator.SetLayerWeight(layer,oldLayerWeight);}lastApplied=0;localShot=false;shotGate.Reset();Publish(0,false);}
   void AlignUpperBody() {
     if(ArcheryFeatures.BetterArcheryLoaded){UndoAlignment();return;}
-    if(!Ready||!Safe()||sequence.Phase==CrouchBowPhase.None)return;
+    if(!Ready||!Safe()||sequence.Phase==CrouchBowSequence.Idle)return;
     if(!chest) {
       var equipment=GetComponentInChildren<VisEquipment>();
       if(!equipment||!equipment.m_leftHand||!equipment.m_rightHand)return;
@@ -143,7 +143,7 @@ internal sealed class CrouchedArcheryPose : MonoBehaviour {
       for(Transform t=rightHand.parent;t&&t!=player.transform;t=t.parent)if(sidechain.Contains(t)){chest=t;break;}
       if(!chest)return;
     }
-    if(sequence.Phase==CrouchBowPhase.Draw) {
+    if(sequence.Phase==CrouchBowSequence.Aim) {
       Vector3 across=Vector3.ProjectOnPlane(leftHand.position-rightHand.position,Vector3.up);
       Vector3 aim=Vector3.ProjectOnPlane(player.GetLookDir(),Vector3.up);
       if(across.sqrMagnitude<.001f||aim.sqrMagnitude<.001f)return;
@@ -151,7 +151,7 @@ internal sealed class CrouchedArcheryPose : MonoBehaviour {
       heldYaw=ArcheryPoseRules.AlignmentYaw(across.x,across.z,aim.x,aim.z);
     }
     // During recovery the twist fades linearly to zero over 0.16 s.
-    float amount=sequence.Phase==CrouchBowPhase.Recover?Mathf.Clamp01(1-sequence.Elapsed(Time.time)/.16f):1;
+    float amount=sequence.Phase==CrouchBowSequence.Leaving?Mathf.Clamp01(1-sequence.Elapsed(Time.time)/.16f):1;
     beforeAlignment=chest.localRotation;aligned=true;chest.rotation=Quaternion.AngleAxis(heldYaw*amount,Vector3.up)*chest.rotation;
   }
   /// <summary>

@@ -54,7 +54,7 @@ namespace EldeBex
         }
 
         internal static void Attach(GameObject root,string key,
-            Quaternion basis,float size)
+            Quaternion basis,float size=1)
         {
             ModelPose pose=root.AddComponent<ModelPose>();
             pose.Key=key; pose.Basis=basis; pose.Size=size;

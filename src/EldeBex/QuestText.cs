@@ -46,7 +46,7 @@ namespace EldeBex {
         /// </summary>
         private static Phrase Words(QuenchingObjective goal, string kind) {
             string label = goal.Label;
-            if (goal.Event != QuestEventKind.None) {
+            if (goal.Event != QuestEventKind.Kill) {
                 bool parry = goal.Event == QuestEventKind.Parry, heavy = goal.Event == QuestEventKind.HeavyBlock;
                 return new Phrase { Verb = parry ? "Parry" : heavy ? "Withstand" : "Block", Past = parry ? "parried" : heavy ? "withstood" : "blocked",
                     Singular = label.EndsWith("attacks", StringComparison.Ordinal) ? label.Substring(0, label.Length - 1) :
