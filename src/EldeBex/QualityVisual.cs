@@ -17,11 +17,11 @@ namespace EldeBex
         Renderer[] renderers;
         int applied = -1, appliedVariant = -1;
         float next;
-        internal static bool IsVisible(string name, int quality)
+        internal static bool IsVisible(string name, int quality = 1)
         {
             return DaneProgression.IsVisualPartVisible(name, quality);
         }
-        internal static bool Visible(WeaponDefinition d, string name, int quality, int variant)
+        internal static bool Visible(WeaponDefinition d, string name, int quality = 1, int variant = 0)
         {
             // Dane parts use their own progression. Every other kind shows only the current tier's
             // "StageN_" parts.
