@@ -164,7 +164,7 @@ public partial class MonoBehaviour : Behaviour
 }
 
 // Finds and calls the engine's message methods (Awake, Update, ...) declared on a script or its bases.
-static class Lifecycle
+static partial class Lifecycle
 {
     internal static int suspended;
     static readonly Dictionary<(Type, string), MethodInfo> cache = new();

@@ -114,7 +114,7 @@ public partial class Object
 // Copies component fields on Instantiate as the engine's serializer would: references into the cloned hierarchy are
 // remapped, [Serializable] classes, arrays and lists are copied, delegates, readonly and [NonSerialized] fields keep the
 // new instance's own values, other values are shared.
-static class Copier
+static partial class Copier
 {
     static readonly Dictionary<Type, FieldInfo[]> cache = new();
 
@@ -124,7 +124,7 @@ static class Copier
         var list = new List<FieldInfo>();
         for (Type t = type; t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(ScriptableObject) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                if (!f.IsInitOnly && (f.Attributes & FieldAttributes.NotSerialized) == 0 && !typeof(Delegate).IsAssignableFrom(f.FieldType)) list.Add(f);
+                if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && !typeof(Delegate).IsAssignableFrom(f.FieldType)) list.Add(f);
         return cache[type] = list.ToArray();
     }
 
@@ -133,12 +133,12 @@ static class Copier
         foreach (FieldInfo f in Fields(from.GetType()))
         {
             object v = f.GetValue(from);
-            if (v != null && !Serializable(v.GetType()) && v is IEnumerable && v is not string) continue;
+            if (v != null && !Serializable(v.GetType()) && v is IEnumerable && v is not string && v is not Object) continue;
             f.SetValue(to, Value(v, map));
         }
     }
 
-    static bool Serializable(Type t) => t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) || !t.IsValueType && (t.Attributes & TypeAttributes.Serializable) != 0 && t != typeof(string) && t.Namespace?.StartsWith("System") != true && !typeof(Object).IsAssignableFrom(t);
+    static bool Serializable(Type t) => t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) || !t.IsValueType && t.IsDefined(typeof(SerializableAttribute), false) && t != typeof(string) && t.Namespace?.StartsWith("System") != true && !typeof(Object).IsAssignableFrom(t);
 
     static object Value(object v, Dictionary<object, object> map)
     {

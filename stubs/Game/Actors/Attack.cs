@@ -262,6 +262,9 @@ public partial class Projectile : MonoBehaviour
         m_weapon = item;
         m_ammo = ammo;
         if (m_respawnItemOnHit) m_spawnItem = item;
+        // A thrown item flies as its own model.
+        if (m_spawnItem?.m_dropPrefab && m_spawnItem.m_dropPrefab.transform.Find("attach") is Transform model)
+            Instantiate(model.gameObject, transform, false).SetActive(true);
         if (velocity.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(velocity.normalized);
     }
 

@@ -6,7 +6,6 @@ public partial class Humanoid : Character
     public ItemDrop m_unarmedWeapon;
     public float m_blockStaminaDrain = 10f;
     public float m_parryWindow = 0.25f;
-    public int m_inventoryWidth = 8, m_inventoryHeight = 4;
 
     protected Inventory m_inventory;
     protected VisEquipment m_visEquipment;
@@ -29,7 +28,7 @@ public partial class Humanoid : Character
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
-        m_inventory = new Inventory("Inventory", null, m_inventoryWidth, m_inventoryHeight);
+        m_inventory = new Inventory("Inventory", null, 8, 4);
     }
 
     protected override void CustomUpdate(float dt)
@@ -48,10 +47,6 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData RightItem => m_rightItem;
 
     public ItemDrop.ItemData LeftItem => m_leftItem;
-
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
@@ -274,6 +269,8 @@ public partial class Humanoid : Character
 
     public int GetLastBlockOutcome() => m_lastBlockOutcome;
 
+    // Takes the blow on the shield (or weapon): a parry inside m_parryWindow multiplies the block power, stamina pays
+    // for it, the absorbed part leaves the hit; outcome 0 failed or guard broken, 1 blocked, 2 parried.
     // One expression so that the debug build keeps its locals in declaration order and ends with a single `ldc.i4.1; ret`:
     // 0 blocker, 1 parry, 7 absorbed, 12 success.
     protected override bool BlockAttack(HitData hit, Character attacker) =>

@@ -116,6 +116,17 @@ public static partial class StandInActors
         GameObject go = NewPrefab(name);
         Projectile projectile = go.AddComponent<Projectile>();
         projectile.m_respawnItemOnHit = respawnItemOnHit;
+        // Its model: a square shaft along z, flying tip first (+z).
+        float w = 0.01f, l = respawnItemOnHit ? 0.9f : 0.35f;
+        Vector3[] corners = new Vector3[8];
+        for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? -w : w, (i & 2) == 0 ? -w : w, (i & 4) == 0 ? -l : l);
+        Mesh mesh = new Mesh { name = name + "_shaft", vertices = corners };
+        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
+        GameObject model = Child(go.transform, "model", Vector3.zero).gameObject;
+        model.AddComponent<MeshFilter>().sharedMesh = mesh;
+        model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
         return go;
     }
 
@@ -246,7 +257,7 @@ public static partial class StandInActors
         VisEquipment vis = go.AddComponent<VisEquipment>();
         go.AddComponent<Player>().m_name = "Player";
         Transform visual = Child(go.transform, "Visual", Vector3.zero);
-        visual.gameObject.AddComponent<Animator>();
+        visual.gameObject.AddComponent<Animator>().runtimeAnimatorController = PlayerController();
         visual.gameObject.AddComponent<CharacterAnimEvent>();
         Transform hips = Child(Child(visual, "Armature", Vector3.zero), "Hips", new Vector3(0f, 1f, 0f));
         Transform chest = Child(Child(hips, "Spine", new Vector3(0f, 0.2f, 0f)), "Chest", new Vector3(0f, 0.3f, 0f));

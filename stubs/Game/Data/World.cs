@@ -204,6 +204,8 @@ public static partial class StandInWorld
         bow.m_attack = StandInActors.BowAttack(1f, 60f);
         bow.m_attack.m_attackProjectile = arrowProjectile;
         bow.m_secondaryAttack = null;
+        // Slung on the back, the bow shows its own back model.
+        Model(items[items.Count - 1].transform, "attach_back", new Vector3(0.08f, 1.3f, 0.03f));
         foreach (string name in new[] { "ShieldBanded", "ShieldIronTower" })
         {
             bool tower = name == "ShieldIronTower";
@@ -224,7 +226,8 @@ public static partial class StandInWorld
     {
         ItemDrop.ItemData.SharedData ammo = Item(items, name, ItemType.Ammo, 0.1f, 100, new Vector3(0.02f, 0.7f, 0.02f));
         ammo.m_ammoType = ammoType;
-        ammo.m_damages = new HitData.DamageTypes { m_pierce = pierce };
+        // Fire and poison arrows also set their target burning or poisoned.
+        ammo.m_damages = new HitData.DamageTypes { m_pierce = pierce, m_fire = name == "ArrowFire" ? 30f : 0f, m_poison = name == "ArrowPoison" ? 40f : 0f };
         ammo.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = projectile };
     }
 
@@ -244,15 +247,19 @@ public static partial class StandInWorld
             Model(go.transform, "model", new Vector3(1.5f, 1f, 1f));
             pieces.Add(go);
         }
-        GameObject stand = Prefab("itemstand");
-        stand.AddComponent<ZNetView>();
-        stand.AddComponent<Piece>().m_name = "Item stand";
-        ItemStand itemStand = stand.AddComponent<ItemStand>();
-        itemStand.m_attach = new GameObject("attach").transform;
-        itemStand.m_attach.SetParent(stand.transform, false);
-        itemStand.m_attach.localPosition = new Vector3(0f, 0.2f, 0.1f);
-        Model(stand.transform, "plate", new Vector3(0.6f, 0.6f, 0.05f));
-        pieces.Add(stand);
+        // The upright stand and the horizontal one (itemstandh).
+        foreach (string name in new[] { "itemstand", "itemstandh" })
+        {
+            GameObject stand = Prefab(name);
+            stand.AddComponent<ZNetView>();
+            stand.AddComponent<Piece>().m_name = "Item stand";
+            ItemStand itemStand = stand.AddComponent<ItemStand>();
+            itemStand.m_attach = new GameObject("attach").transform;
+            itemStand.m_attach.SetParent(stand.transform, false);
+            itemStand.m_attach.localPosition = new Vector3(0f, 0.2f, 0.1f);
+            Model(stand.transform, "plate", name == "itemstand" ? new Vector3(0.6f, 0.6f, 0.05f) : new Vector3(0.6f, 0.05f, 0.6f));
+            pieces.Add(stand);
+        }
         return pieces;
     }
 
