@@ -66,9 +66,16 @@ public sealed class ArmourFangTests : IDisposable
         return go;
     }
 
+    // Waits until the player has breath for a blow (other tests may have spent it), then starts it.
+    private static void Attack()
+    {
+        for (int i = 0; i < 1000 && !Play.Me.HaveStamina(30f); i++) Play.Step();
+        Assert.True(Play.Me.StartAttack(null, false));
+    }
+
     private static void Swing()
     {
-        Assert.True(Play.Me.StartAttack(null, false));
+        Attack();
         Play.Step(3);
     }
 
@@ -236,7 +243,7 @@ public sealed class ArmourFangTests : IDisposable
         Player me = Play.Me;
         var states = new (string Name, Action<bool> Set)[]
         {
-            ("attacking", on => { if (on) Assert.True(me.StartAttack(null, false)); else Play.Step(3); }),
+            ("attacking", on => { if (on) Attack(); else Play.Step(3); }),
             ("blocking", on => me.SetBlocking(on)),
             ("dodging", on => me.m_inDodge = on),
             ("staggered", on => { if (on) me.Stagger(Vector3.forward); else Play.Step(55); }),

@@ -13,17 +13,21 @@ using Object = UnityEngine.Object;
 public sealed class LegendTests : IDisposable
 {
     private readonly List<GameObject> spawned = new List<GameObject>();
-    private readonly HashSet<ItemDrop> before = new HashSet<ItemDrop>(Object.FindObjectsOfType<ItemDrop>());
+    private readonly HashSet<Component> before = new HashSet<Component>(Leftovers());
 
     public LegendTests() => Play.Reset();
 
-    // Removes what the test left in the world: foes, resources, the base marker, drops and logs; lets go of keys.
+    // What felling, breaking and throwing leave lying in the world.
+    private static IEnumerable<Component> Leftovers() =>
+        Object.FindObjectsOfType<TreeLog>().Concat<Component>(Object.FindObjectsOfType<ItemDrop>().Where(d => d.GetComponent<ZNetView>()));
+
+    // Removes what the test left in the world (foes, resources, the base marker, drops, logs); lets go of keys.
     public void Dispose()
     {
         Play.Me.SetBlocking(false);
+        Play.Me.SetLookDir(Vector3.forward);
         Input.Release(KeyCode.Y);
-        foreach (GameObject go in spawned.Concat(Object.FindObjectsOfType<TreeLog>().Select(l => l.gameObject))
-                     .Concat(Object.FindObjectsOfType<ItemDrop>().Where(d => !before.Contains(d) && d.GetComponent<ZNetView>()).Select(d => d.gameObject)))
+        foreach (GameObject go in spawned.Concat(Leftovers().Where(c => !before.Contains(c)).Select(c => c.gameObject)))
             if (go) ZNetScene.instance.Destroy(go);
         Play.Reset();
         Play.Step();
@@ -60,6 +64,7 @@ public sealed class LegendTests : IDisposable
         Play.Me.EquipItem(weapon);
         typeof(Player).GetField("m_stamina", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Play.Me, 100f);
         bool bow = weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow, thrown = bow || secondary && WeaponQuality.Definition(weapon).Kind == "Spear";
+        // Aimed up so that gravity (5) brings it from the launch height (1.5) down to the foe's centre (0.9).
         float speed = bow ? 60f : 25f, time = distance / speed;
         Play.Me.SetLookDir(thrown ? new Vector3(0f, (2.5f * time * time - 0.6f) / distance, 1f) : Vector3.forward);
         Assert.True(Play.Me.StartAttack(null, secondary));
@@ -239,7 +244,6 @@ public sealed class LegendTests : IDisposable
     [InlineData("EldeBex_ArmourFang", "StoneGolem", "1,0,0,0")]
     [InlineData("EldeBex_ArmourFang", "StoneGolem pick", "0,0,1,0")]
     [InlineData("EldeBex_ArmourFang", "Wolf both", "0,0,1,1")]
-    [InlineData("EldeBex_RoundShield", "Wolf parry low", "1,1,1")]
     [InlineData("EldeBex_KiteShield", "Troll block", "0,1,40")]
     [InlineData("EldeBex_KiteShield", "GoblinArcher shot", "1,0,20")]
     public void EachObjectiveIsEarnedByWhatItsTextSays(string prefab, string scenario, string counts)
@@ -278,13 +282,15 @@ public sealed class LegendTests : IDisposable
         Assert.Equal("Crowncleaver, Steel Dane Axe", axe.m_shared.m_name);
     }
 
+    // A parry at low health counts as a block, a parry and a block below 35% health for the legend, and as a block
+    // and a parry for the shield's next-level trial.
     [Fact]
     public void ABlockCreditsTheShieldsTrialAndItsLegend()
     {
         ItemDrop.ItemData shield = Play.Give("EldeBex_RoundShield");
-        Fight(shield, "Wolf block");
-        Assert.Equal("1,0,0", Counts(shield));
-        Assert.Equal("1,0", shield.m_customData[QuenchingLedger.StageKey(2)].Split('|')[1]);
+        Fight(shield, "Wolf parry low");
+        Assert.Equal("1,1,1", Counts(shield));
+        Assert.Equal("1,1", shield.m_customData[QuenchingLedger.StageKey(2)].Split('|')[1]);
     }
 
     [Fact]

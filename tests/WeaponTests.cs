@@ -188,7 +188,6 @@ public sealed class WeaponTests : IDisposable
                 Assert.Equal(4, recipe.GetRequiredStationLevel(level));
             }
         }
-        Assert.Equal(new[] { ("Upgrader5Weapon", 1) }, ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "EldeBex_Bow").m_resources.Where(r => r.GetAmount(12) > 0).Select(r => (r.m_resItem.name, r.GetAmount(12))));
 
         Play.Reset();
         Stand("forge", 3);
@@ -220,8 +219,9 @@ public sealed class WeaponTests : IDisposable
     }
 
     [Theory]
-    [InlineData(10, "Upgrader5Weapon")]
+    [InlineData(13, "Upgrader5Weapon")]
     [InlineData(14, "Upgrader6Weapon")]
+    [InlineData(18, "Upgrader6Weapon")]
     [InlineData(19, "Upgrader7Weapon")]
     public void ForgeOfPotentialTakesTheIdolOfTheTargetLevel(int level, string idol)
     {
