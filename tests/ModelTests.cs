@@ -37,7 +37,7 @@ public sealed class ModelTests
         Assert.Equal(new[] { "Stage10_Style-1_Limbs" }, Shown(back));
 
         // On the ground the parts follow the item's data; in flight, the thrown item's.
-        ItemDrop dropped = ItemDrop.DropItem(Play.Give("EldeBex_Sword", 1, 3), 1, new Vector3(5f, 0f, 5f), Quaternion.identity);
+        ItemDrop dropped = ItemDrop.DropItem(Play.Give("EldeBex_Sword", 1, 3), 1, Me.transform.position + new Vector3(30f, 0f, 30f), Quaternion.identity);
         Play.Step(12);
         Assert.Equal(new[] { "Stage3_Style-1_Blade" }, Shown(dropped.gameObject));
         dropped.m_itemData.m_quality = 8;

@@ -52,6 +52,16 @@ public sealed class QuenchingTests : IDisposable
         Assert.True(Play.Me.StartAttack(null, secondary));
     }
 
+    // An arrow from the foe's chest at the player's.
+    private static void Shoot(Character foe)
+    {
+        Vector3 from = foe.GetCenterPoint(), dir = (Play.Me.GetCenterPoint() - from).normalized;
+        HitData hit = new HitData { m_damage = new HitData.DamageTypes { m_pierce = 20f }, m_ranged = true };
+        hit.SetAttacker(foe);
+        StandInActors.Spawn(StandInActors.ProjectilePrefab("bow_projectile"), from + dir * 0.6f, Quaternion.LookRotation(dir))
+            .GetComponent<Projectile>().Setup(foe, dir * 30f, 0f, hit, null, null);
+    }
+
     private static List<string> Run(string line)
     {
         int before = global::Console.instance.m_chatBuffer.Count;
@@ -116,6 +126,7 @@ public sealed class QuenchingTests : IDisposable
 
     [Theory]
     [InlineData("EldeBex_RoundShield", 1, "Wolf", "Block (18) Wolf attacks\nParry (4) Wolf attacks")]
+    [InlineData("EldeBex_KiteShield", 3, "GoblinArcher", "Block (58) Fuling attacks\nBlock (8) hostile projectiles")]
     [InlineData("EldeBex_KiteShield", 4, "GoblinBrute", "Block (73) Fuling attacks\nWithstand (8) Berserker blows")]
     public void BlocksWithAShieldCountItsDefenceTrial(string prefab, int quality, string creature, string expected)
     {
@@ -123,9 +134,9 @@ public sealed class QuenchingTests : IDisposable
         ItemDrop.ItemData shield = Equip(prefab, quality);
         Humanoid foe = Foe(creature, 1.5f, 100f);
         Play.Me.SetBlocking(true);
-        foe.GetComponent<MonsterAI>().DoAttack(Play.Me); // inside the parry window
-        Play.Step(20);
-        foe.GetComponent<MonsterAI>().DoAttack(Play.Me);
+        for (int blow = 0; blow < 2; blow++, Play.Step(20)) // the first inside the parry window
+            if (creature == "GoblinArcher") Shoot(foe);
+            else foe.GetComponent<MonsterAI>().DoAttack(Play.Me);
         Assert.Contains(expected, Quenching.View(shield));
     }
 
@@ -197,6 +208,13 @@ public sealed class QuenchingTests : IDisposable
             Assert.True(panel.gameObject.activeInHierarchy);
         }
 
+        Chat.instance.m_focused = true; // typing N in chat
+        UnityEngine.Input.Press(KeyCode.N);
+        Play.Step();
+        UnityEngine.Input.Release(KeyCode.N);
+        Chat.instance.m_focused = false;
+        Play.Step();
+        Assert.True(panel.gameObject.activeInHierarchy);
         string file = Path.Combine(GameFixture.ConfigPath, "EldeBex.cfg");
         foreach (bool shown in new[] { false, true })
         {
@@ -301,9 +319,11 @@ public sealed class QuenchingTests : IDisposable
         Assert.Equal(2, token.Target);
         Quenching.Credit(Play.Me, token, "Wolf", "7001:9:1");
         Assert.Contains("Hunt (9) Wolves", Quenching.View(sword));
+        string level2 = sword.m_customData[QuenchingLedger.StageKey(2)];
         sword.m_quality = 2;
         Quenching.Credit(Play.Me, token, "Wolf", "7001:9:2");
         Assert.Contains("Hunt (15) Wolves", Quenching.View(sword));
+        Assert.Equal(level2, sword.m_customData[QuenchingLedger.StageKey(2)]);
         Assert.False(Pending());
         sword.m_customData[QuenchingLedger.StageKey(3)] = Full(QuenchingRules.For("Sword", 3));
         Assert.Null(Quenching.Token(sword));

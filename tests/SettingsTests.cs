@@ -34,6 +34,7 @@ public sealed class SettingsTests
     [Fact]
     public void LegacySettingsAreRenamedCleanedAndArchivedWithoutOverwritingABackup()
     {
+        Play.Reset();
         string dir = Folder();
         try
         {
@@ -70,6 +71,7 @@ public sealed class SettingsTests
     [Fact]
     public void CleanDropsOnlyTheFittingEntriesAndKeepsTheUsersLinesAndLineEndings()
     {
+        Play.Reset();
         Assert.Equal("## Settings file was created by plugin EldeBex v0.5.5\r\n\r\n[DaneAxe.Visual]\r\n# my own note\r\nBumpStrength = 0.9\r\n\r\n" +
             "[Internal]\r\nSeen = 1\r\n", ConfigLifecycle.Clean(Legacy));
         Assert.Equal("[A]\nB = 1", ConfigLifecycle.Clean("[Quiver.Placement]\nBodyOffset = 1\n[A]\nB = 1"));
@@ -81,6 +83,7 @@ public sealed class SettingsTests
     [Fact]
     public void AHeadlessStartBindsTheSettingsAndRegistersTheWeaponsWithoutTheClientParts()
     {
+        Play.Reset();
         string dir = Folder();
         try
         {

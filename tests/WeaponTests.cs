@@ -16,13 +16,20 @@ public sealed class WeaponTests : IDisposable
     {
         InventoryGui.instance.Hide();
         Play.Me.SetCraftingStation(null);
-        if (station) Object.DestroyImmediate(station);
+        Remove(station);
+    }
+
+    private static void Remove(GameObject go)
+    {
+        if (!go) return;
+        ZDOMan.instance.DestroyZDO(go.GetComponent<ZNetView>().GetZDO());
+        Object.DestroyImmediate(go);
     }
 
     // Walks up to a new station; the window opens there unless it stays open from the last one.
     private void Stand(string prefab, int level = 7, bool open = true)
     {
-        if (station) Object.DestroyImmediate(station);
+        Remove(station);
         station = StandInWorld.Spawn(prefab, Play.Me.transform.position);
         station.GetComponent<CraftingStation>().m_level = level;
         Play.Me.SetCraftingStation(station.GetComponent<CraftingStation>());
@@ -51,11 +58,12 @@ public sealed class WeaponTests : IDisposable
         return Play.Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == prefab);
     }
 
-    // Completes the equipped weapon's current trial through the console, then turns cheats off again.
+    // Completes the equipped item's current trial through the console, then turns cheats off again.
     private static void Quench(ItemDrop.ItemData item)
     {
         if (!Play.Me.IsItemEquiped(item)) Play.Me.EquipItem(item);
-        foreach (string line in new[] { "devcommands", "octodebug", "oa_quench_complete weapon", "devcommands" })
+        string slot = item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? "shield" : "weapon";
+        foreach (string line in new[] { "devcommands", "octodebug", "oa_quench_complete " + slot, "devcommands" })
             global::Console.instance.TryRunCommand(line);
     }
 
@@ -99,16 +107,16 @@ public sealed class WeaponTests : IDisposable
         Assert.Equal(100f, sword.GetDamage().m_slash, 3);
 
         // A saved weapon whose prefab is lost comes back from its marker, with its level's data.
-        sword.m_quality = 5;
         ZDO zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
-        ItemDrop.SaveToZDO(sword, zdo, 0);
+        ItemDrop.SaveToZDO(Play.Give("EldeBex_Sword", 1, 5), zdo, 0);
         ItemDrop.ItemData lost = new ItemDrop.ItemData();
         ItemDrop.LoadFromZDO(lost, zdo, 0);
         Assert.Equal(ObjectDB.instance.GetItemPrefab("EldeBex_Sword"), lost.m_dropPrefab);
         Assert.Equal(("Journeyman Steel Sword", 10), (lost.m_shared.m_name, lost.m_shared.m_maxQuality));
         GameObject dropped = StandInWorld.Spawn("EldeBex_DaneAxe", Vector3.one * 50f);
         Assert.Equal(DaneProgression.BaseDescription, dropped.GetComponent<ItemDrop>().m_itemData.m_shared.m_description);
-        Object.DestroyImmediate(dropped);
+        Remove(dropped);
+        ZDOMan.instance.DestroyZDO(zdo);
     }
 
     [Fact]
@@ -248,21 +256,25 @@ public sealed class WeaponTests : IDisposable
     public void AFailedRollKeepsOrLosesALevelAndSpendsTheIdol()
     {
         Play.Reset();
-        ItemDrop.ItemData sword = Play.Give("EldeBex_Sword", 1, 19);
+        ItemDrop.ItemData shield = Play.Give("EldeBex_RoundShield", 1, 19);
         Play.Give("Upgrader7Weapon", 2);
         Stand("forge_potential");
-        Quench(sword);
-        Assert.True(Select("EldeBex_Sword", sword));
+        Quench(shield);
+        VisEquipment vis = Play.Me.GetComponent<VisEquipment>();
+        GameObject held = vis.GetLeftItemInstance();
+        Assert.True(Select("EldeBex_RoundShield", shield));
         Assert.StartsWith("Success 30.00% | Unchanged 64.73% | Lose 1 level 5.27%", InventoryGui.instance.m_itemCraftType.text);
         UnityEngine.Random.InitState(Seed((success, keep) => success > 0.31f && keep > 0.08f));
         InventoryGui.instance.OnCraftPressed();
-        Assert.Equal((19, 1), (sword.m_quality, Play.Me.GetInventory().CountItems("Upgrader7Weapon")));
+        Assert.Equal((19, 1), (shield.m_quality, Play.Me.GetInventory().CountItems("Upgrader7Weapon")));
         Assert.Contains("Upgrade unsuccessful: level unchanged.", Messages());
+        Assert.Same(held, vis.GetLeftItemInstance());
         UnityEngine.Random.InitState(Seed((success, keep) => success > 0.31f && keep < 0.07f));
         InventoryGui.instance.OnCraftPressed();
-        Assert.Equal((18, 0), (sword.m_quality, Play.Me.GetInventory().CountItems("Upgrader7Weapon")));
+        Assert.Equal((18, 0), (shield.m_quality, Play.Me.GetInventory().CountItems("Upgrader7Weapon")));
         Assert.Contains("Upgrade failed: reduced to level 18", Messages());
-        Assert.Equal(ItemDrop.ItemData.GetTooltip(sword, 18, true), sword.GetTooltip());
+        Assert.Equal(140f * MathF.Pow(1.05f, 8), shield.GetBaseBlockPower(), 2);
+        Assert.NotSame(held, vis.GetLeftItemInstance());
     }
 
     [Fact]

@@ -231,7 +231,7 @@ public static partial class StandInWorld
         ammo.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = projectile };
     }
 
-    // The forge and workbench, a forge that upgrades past the last quality (the Forge of Potential) and an item stand.
+    // The forge and workbench, a forge that upgrades past the last quality (the Forge of Potential) and item stands.
     private static List<GameObject> CreateStations()
     {
         List<GameObject> pieces = new List<GameObject>();
