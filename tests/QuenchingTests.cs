@@ -162,7 +162,7 @@ public sealed class QuenchingTests : IDisposable
         Assert.StartsWith("Quench the steel before upgrading to level 2.\nHunt (9) Wolves", MessageHud.instance.m_messages.Last().Value);
         Assert.Same(sword, Play.Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "EldeBex_Sword"));
 
-        sword.m_customData[QuenchingLedger.StageKey(2)] = Full(QuenchingRules.For("Sword", 2));
+        foreach (string line in new[] { "devcommands", "octodebug", "oa_quench_complete", "devcommands" }) Run(line);
         gui.UpdateCraftingPanel();
         gui.SetRecipe(gui.m_availableRecipes.FindIndex(r => r.ItemData == sword), false);
         Assert.True(gui.m_craftButton.interactable);
