@@ -47,6 +47,7 @@ public sealed class ModelTests
 
         Play.Reset();
         Me.EquipItem(Play.Give("EldeBex_Spear", 1, 6));
+        for (int i = 0; i < 1000 && !Me.HaveStamina(20f); i++) Play.Step();
         Assert.True(Me.StartAttack(null, true));
         Play.Step(2);
         Projectile thrown = Object.FindObjectsOfType<Projectile>().Single(p => p.GetSpawnItem()?.m_quality == 6);
