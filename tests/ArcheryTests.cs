@@ -272,7 +272,9 @@ public sealed class ArcheryTests
         List<ItemDrop> drops = new List<ItemDrop>();
         try
         {
+            // Loaded mid-run, so the bridge the plug-in sets up when it finds Better Archery at start is set up here.
             ArcheryCompatibility.Initialize(bridge);
+            // The first backpack row is the add-on's quiver row: the quiver (not ammunition) still goes there.
             int row = NordeTor.BackpackInventory.BaseRows(Me);
             Assert.False(BetterArchery.BetterArchery.IsQuiverSlot(0, row));
             ItemDrop.ItemData quiver = CraftQuiver();
@@ -281,6 +283,7 @@ public sealed class ArcheryTests
             Assert.Equal(new Vector2i(0, row), quiver.m_gridPos);
             Gui.m_playerGrid.RightClick(quiver.m_gridPos);
             Assert.Same(quiver, Quiver.Active?.Item);
+            // Arrows into the quiver; one taken out and released outside the window stays in it.
             ItemDrop.ItemData flint = Play.Give("ArrowFlint", 10), iron = Play.Give("ArrowIron", 10);
             Play.Step(1);
             InventoryGrid slots = Object.FindObjectsOfType<InventoryGrid>().First(g => g.GetInventory() == Quiver.Active.Inventory);
@@ -294,6 +297,7 @@ public sealed class ArcheryTests
             Assert.DoesNotContain(ItemDrop.s_instances, d => d.m_itemData.m_dropPrefab?.name == "ArrowIron");
             Gui.Hide();
 
+            // The quiver keys, the crouched pose, the nocked arrow and recovery (at a sure chance) stand down.
             ItemDrop.ItemData wood = Play.Give("ArrowWood", 5);
             Me.EquipItem(Play.Give("EldeBex_Bow"));
             Input.Press(KeyCode.LeftAlt);
@@ -327,7 +331,7 @@ public sealed class ArcheryTests
             Chainloader.PluginInfos.Remove(addOn.Metadata.GUID);
             Object.DestroyImmediate(addOn.Instance.gameObject);
             Play.Reset();
-            Play.Step(2);
+            Play.Step(10);
         }
     }
 
