@@ -1,6 +1,8 @@
 // What a player's hands do in the tests: clear the slate, take items, let frames pass.
+using System;
 using System.Linq;
 using UnityEngine;
+using Xunit;
 
 public static class Play
 {
@@ -20,5 +22,12 @@ public static class Play
         Me.GetInventory().AddItem(prefab, stack, quality, variant, Me.GetPlayerID(), Me.GetPlayerName(),
             new Vector2i(-1, -1), false, false, true);
 
-    public static void Step(int frames = 1) => Frames.Step(frames);
+    /// <summary>Lets frames pass, and fails the test when anything threw in a frame since the last step.</summary>
+    public static void Step(int frames = 1)
+    {
+        Frames.Step(frames);
+        Exception[] thrown = Frames.Errors.ToArray();
+        Frames.Errors.Clear();
+        Assert.Empty(thrown);
+    }
 }

@@ -10,9 +10,9 @@ internal sealed class LegendStrike
 {
     // Known at the swing (QuestRuntime.Capture).
     internal const int Secondary = 1, Thrown = 2, Hammer = 4, Pick = 8, LowHealth = 16, NearBase = 32;
-    // Added on the way: Ranged when left on a projectile, AfterParry as the attacker sends,
+    // Added on the way: AfterParry as the attacker sends,
     // Unaware and Airborne as the target's owner receives, Damage once health really fell.
-    internal const int Ranged = 64, Unaware = 128, Airborne = 256, AfterParry = 512, Damage = 1024;
+    internal const int Unaware = 128, Airborne = 256, AfterParry = 512, Damage = 1024;
     // Faces whose attributed damage earlier contributions of this item left on the same foe.
     internal const int HammerUsed = 2048, PickUsed = 4096, All = 8191;
     internal string ItemId, Kind;

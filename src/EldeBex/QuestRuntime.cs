@@ -110,7 +110,6 @@ internal static class QuestRuntime
     internal static void Projectile(LegendStrike strike)
     {
         if (strike == null) return;
-        strike.Set(LegendStrike.Ranged, true);
         if (strike.Kind == "Spear") strike.Set(LegendStrike.Thrown, true);
     }
 
