@@ -49,7 +49,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -68,7 +67,6 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigText.Write(MinValue, typeof(T)) + " to " + ConfigText.Write(MaxValue, typeof(T));
     }
@@ -341,7 +339,6 @@ namespace BepInEx.Configuration
         // Down/held/up: the main key so, every modifier held, and no other modifier key held.
         public bool IsDown() => MainKey != KeyCode.None && UnityInput.Current.GetKeyDown(MainKey) && ModifiersExact();
         public bool IsPressed() => MainKey != KeyCode.None && UnityInput.Current.GetKey(MainKey) && ModifiersExact();
-        public bool IsUp() => MainKey != KeyCode.None && UnityInput.Current.GetKeyUp(MainKey) && ModifiersExact();
 
         private bool ModifiersExact()
         {

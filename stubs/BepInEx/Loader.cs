@@ -111,7 +111,6 @@ namespace BepInEx
     {
         bool GetKey(KeyCode key);
         bool GetKeyDown(KeyCode key);
-        bool GetKeyUp(KeyCode key);
     }
 
     public static partial class UnityInput
@@ -122,7 +121,6 @@ namespace BepInEx
         {
             public bool GetKey(KeyCode key) => Input.GetKey(key);
             public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
-            public bool GetKeyUp(KeyCode key) => Input.GetKeyUp(key);
         }
     }
 }
@@ -151,21 +149,15 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static partial class Logger
     {
         // Stand-in extra: every line written, in order, for tests to read (and clear).
         public static List<string> Lines { get; } = new List<string>();
-
-        // Stand-in extra: raised for every line written, after it is printed.
-        public static event Action<string> LineWritten;
 
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
 
@@ -177,7 +169,6 @@ namespace BepInEx.Logging
                 Lines.Add(line);
             }
             System.Console.WriteLine(line);
-            LineWritten?.Invoke(line);
         }
     }
 }

@@ -61,12 +61,6 @@ namespace TMPro
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) =>
             character >= ' ' && character <= '~' || character >= '\u00A0' && character <= '\u00FF' || added.Contains(character) ||
             tryAddCharacter && added.Add(character);
-
-        public bool TryAddCharacters(string characters)
-        {
-            added.UnionWith(characters ?? "");
-            return true;
-        }
     }
 
     public static partial class TMP_Settings

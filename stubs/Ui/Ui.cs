@@ -14,16 +14,7 @@ namespace UnityEngine.EventSystems
 
     public partial class PointerEventData : BaseEventData
     {
-        public enum InputButton
-        {
-            Left = 0,
-            Right = 1,
-            Middle = 2
-        }
-
-        public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public Camera pressEventCamera { get; set; }
     }
 
@@ -44,31 +35,6 @@ namespace UnityEngine.EventSystems
     public partial interface IEndDragHandler : IEventSystemHandler
     {
         void OnEndDrag(PointerEventData eventData);
-    }
-
-    public partial interface IPointerClickHandler : IEventSystemHandler
-    {
-        void OnPointerClick(PointerEventData eventData);
-    }
-
-    public partial interface IPointerDownHandler : IEventSystemHandler
-    {
-        void OnPointerDown(PointerEventData eventData);
-    }
-
-    public partial interface IPointerUpHandler : IEventSystemHandler
-    {
-        void OnPointerUp(PointerEventData eventData);
-    }
-
-    public partial interface IPointerEnterHandler : IEventSystemHandler
-    {
-        void OnPointerEnter(PointerEventData eventData);
-    }
-
-    public partial interface IPointerExitHandler : IEventSystemHandler
-    {
-        void OnPointerExit(PointerEventData eventData);
     }
 }
 

@@ -59,7 +59,6 @@ public partial class AnimatorOverrideController : RuntimeAnimatorController
     }
     AnimationClip[] Originals => runtimeAnimatorController ? runtimeAnimatorController.animationClips : Array.Empty<AnimationClip>();
     public override AnimationClip[] animationClips => Originals.Select(Effective).ToArray();
-    public int overridesCount => Originals.Length;
 
     public AnimationClip this[AnimationClip original]
     {
@@ -84,9 +83,7 @@ public partial struct AnimatorStateInfo
     public int fullPathHash, shortNameHash, tagHash;
     public float normalizedTime, length, speed;
     public bool loop;
-    public int nameHash => fullPathHash;
     public bool IsName(string name) { int h = Animator.StringToHash(name); return h == shortNameHash || h == fullPathHash; }
-    public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
 }
 
 public partial class Animator : Behaviour
@@ -122,7 +119,6 @@ public partial class Animator : Behaviour
     List<RuntimeAnimatorController.Layer> Layers => controller ? controller.layers : new();
     public int layerCount => tracks.Length;
     public string GetLayerName(int layer) => Layers[layer].name;
-    public int GetLayerIndex(string name) => Layers.FindIndex(l => l.name == name);
     public float GetLayerWeight(int layer) => layer == 0 ? 1f : tracks[layer].weight;
     public void SetLayerWeight(int layer, float weight) { if (layer > 0) tracks[layer].weight = weight; }
     public bool HasState(int layer, int stateID) => Find(layer, stateID) != null;
@@ -141,7 +137,6 @@ public partial class Animator : Behaviour
         return c && c.length > 0f ? c.length : 1f;
     }
 
-    public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
     public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
     {
         layer = LayerOf(stateNameHash, layer);
@@ -162,12 +157,6 @@ public partial class Animator : Behaviour
         if (fixedTransitionDuration <= 0f || t.current == null) { t.current = s; t.next = null; t.time = fixedTimeOffset; return; }
         t.next = s; t.nextTime = fixedTimeOffset; t.fade = 0f; t.fadeLength = fixedTransitionDuration;
     }
-    public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-    {
-        int l = LayerOf(stateHashName, layer); if (l < 0) { Debug.LogWarning("Animator.CrossFade: state could not be found"); return; }
-        RuntimeAnimatorController.State s = Find(l, stateHashName);
-        CrossFadeInFixedTime(stateHashName, normalizedTransitionDuration * Length(tracks[l].current), l, normalizedTimeOffset * Length(s));
-    }
 
     AnimatorStateInfo Info(RuntimeAnimatorController.State s, float time)
     {
@@ -180,17 +169,13 @@ public partial class Animator : Behaviour
     public bool IsInTransition(int layer) => tracks[layer].next != null;
 
     public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
-    public void SetBool(int id, bool value) => bools[id] = value;
     public bool GetBool(string name) => GetBool(StringToHash(name));
     public bool GetBool(int id) => bools.TryGetValue(id, out bool v) && v;
     public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
-    public void SetFloat(int id, float value) => floats[id] = value;
     public float GetFloat(string name) => GetFloat(StringToHash(name));
     public float GetFloat(int id) => floats.TryGetValue(id, out float v) ? v : 0f;
     public void SetTrigger(string name) => bools[StringToHash(name)] = true;
     public void SetTrigger(int id) => bools[id] = true;
-    public void ResetTrigger(string name) => bools[StringToHash(name)] = false;
-    public void ResetTrigger(int id) => bools[id] = false;
 
     internal static void UpdateAll(float deltaTime)
     {

@@ -53,17 +53,14 @@ public static partial class Frames
             if (o) o.DestroyNow();
         }
     }
-
-    public static void Reset() => Time.Reset();
 }
 
 public static partial class Time
 {
-    static double clock, unscaled, fixedClock;
+    static double clock, unscaled;
     public static float time => (float)clock;
     public static float unscaledTime => (float)unscaled;
     public static float realtimeSinceStartup => (float)unscaled;
-    public static float fixedTime => (float)fixedClock;
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
     public static float fixedDeltaTime { get; set; } = .02f;
@@ -74,9 +71,8 @@ public static partial class Time
     {
         frameCount++;
         unscaledDeltaTime = .02f; unscaled += .02;
-        deltaTime = .02f * timeScale; clock += .02 * timeScale; fixedClock = clock;
+        deltaTime = .02f * timeScale; clock += .02 * timeScale;
     }
-    internal static void Reset() { clock = unscaled = fixedClock = 0; deltaTime = unscaledDeltaTime = 0; frameCount = 0; }
 }
 
 public static partial class Application

@@ -15,9 +15,7 @@ public sealed partial class GameObject : Object
     public string tag { get; set; } = "Untagged";
     public bool activeSelf { get; internal set; } = true;
     public bool activeInHierarchy => !destroyed && activeSelf && (m_transform.parent is null || m_transform.parent.gameObject.activeInHierarchy);
-    public GameObject gameObject => this;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, Type.EmptyTypes) { }
     public GameObject(string name, params Type[] types)
     {
@@ -45,9 +43,6 @@ public sealed partial class GameObject : Object
     {
         if (type == typeof(Transform)) return m_transform;
         if (type == typeof(RectTransform)) return m_transform as RectTransform ?? ReplaceTransform();
-        foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-            foreach (Type need in new[] { r.m_Type0, r.m_Type1 })
-                if (need != null && GetComponent(need) == null) AddComponent(need);
         var c = (Component)Activator.CreateInstance(type, true);
         c.Attach(this);
         if (c is MonoBehaviour mb && Lifecycle.suspended == 0) mb.Sync();
@@ -79,7 +74,6 @@ public sealed partial class GameObject : Object
     void Gather(List<GameObject> into) { into.Add(this); foreach (Transform t in m_transform.children) t.gameObject.Gather(into); }
 
     public T GetComponent<T>() { foreach (Component c in components) if (c is T t) return t; return default; }
-    public Component GetComponent(Type type) { foreach (Component c in components) if (type.IsInstanceOfType(c)) return c; return null; }
     public T[] GetComponents<T>() { var l = new List<T>(); foreach (Component c in components) if (c is T t) l.Add(t); return l.ToArray(); }
 
     void Collect<T>(List<T> into, bool inactive)
@@ -90,7 +84,6 @@ public sealed partial class GameObject : Object
     }
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(l, includeInactive); return l.Count > 0 ? l[0] : default; }
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(l, includeInactive); return l.ToArray(); }
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(results, includeInactive); }
 
@@ -101,16 +94,13 @@ public sealed partial class GameObject : Object
             if (includeInactive || t.gameObject.activeInHierarchy) foreach (Component c in t.gameObject.components) if (c is T x) l.Add(x);
         return l.ToArray();
     }
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) { var a = GetComponentsInParent<T>(includeInactive); return a.Length > 0 ? a[0] : default; }
-    public bool CompareTag(string value) => tag == value;
 }
 
 public partial class Component : Object
 {
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject?.transform;
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     internal override string GetName() => gameObject is null ? base.GetName() : gameObject.name;
     internal override void SetName(string value) { if (gameObject is null) base.SetName(value); else gameObject.name = value; }
     internal virtual void Attach(GameObject go) { gameObject = go; go.components.Add(this); if (this is MonoBehaviour mb) MonoBehaviour.all.Add(mb); }
@@ -122,18 +112,13 @@ public partial class Component : Object
         gameObject.components.Remove(this); destroyed = true;
     }
 
-    public bool CompareTag(string value) => gameObject.CompareTag(value);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
-    public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
-    public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public partial class Behaviour : Component

@@ -1,4 +1,4 @@
 // Stand-in for the Unity engine: the graphics API that SystemInfo reports (a headless stand-in has none).
 namespace UnityEngine.Rendering;
 
-public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+public enum GraphicsDeviceType { Null = 4 }

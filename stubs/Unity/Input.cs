@@ -1,25 +1,18 @@
-// Stand-in for the Unity engine: keyboard and mouse input (KeyCode) that the host presses and releases.
+// Stand-in for the Unity engine: keyboard input (KeyCode) that the host presses and releases.
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
 public static partial class Input
 {
-    static readonly HashSet<KeyCode> held = new(), down = new(), up = new();
-    public static Vector3 mousePosition { get; set; }
+    static readonly HashSet<KeyCode> held = new(), down = new();
 
     public static void Press(KeyCode key) { if (held.Add(key)) down.Add(key); }
-    public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
-    internal static void EndFrame() { down.Clear(); up.Clear(); }
+    public static void Release(KeyCode key) => held.Remove(key);
+    internal static void EndFrame() => down.Clear();
 
     public static bool GetKey(KeyCode key) => held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static bool anyKey => held.Count > 0;
-    public static bool anyKeyDown => down.Count > 0;
 }
 
 public enum KeyCode

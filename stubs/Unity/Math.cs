@@ -8,7 +8,6 @@ public static partial class Mathf
 {
     public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon;
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -24,21 +23,18 @@ public static partial class Mathf
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-    public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 }
 
 public partial struct Vector2 : IEquatable<Vector2>
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public float this[int i] { get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException(); } }
     public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => (float)Math.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { float m = magnitude; return m > 1E-05f ? this / m : zero; } }
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
@@ -87,7 +83,6 @@ public partial struct Vector3 : IEquatable<Vector3>
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
     public static Vector3 Project(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < Mathf.Epsilon ? zero : n * (Dot(v, n) / s); }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static float Angle(Vector3 a, Vector3 b)
     {
         float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -143,7 +138,6 @@ public partial struct Quaternion : IEquatable<Quaternion>
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n > 0f ? new(-q.x / n, -q.y / n, -q.z / n, q.w / n) : identity; }
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Normalize(Quaternion q) { float m = (float)Math.Sqrt(Dot(q, q)); return m < 1E-12f ? identity : new(q.x / m, q.y / m, q.z / m, q.w / m); }
-    public Quaternion normalized => Normalize(this);
     public static float Angle(Quaternion a, Quaternion b) { float d = Math.Min(Math.Abs(Dot(a, b)), 1f); return d > 0.999999f ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg; }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -163,13 +157,6 @@ public partial struct Quaternion : IEquatable<Quaternion>
         if (d > -0.999999f) return AngleAxis(Vector3.Angle(a, b), Vector3.Cross(a, b));
         Vector3 axis = Vector3.Cross(Vector3.right, a);
         return AngleAxis(180f, axis.sqrMagnitude < 1E-6f ? Vector3.Cross(Vector3.up, a) : axis);
-    }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t); float d = Dot(a, b); if (d < 0f) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        float ka = 1f - t, kb = t;
-        if (d < 0.9995f) { float th = (float)Math.Acos(d), s = (float)Math.Sin(th); ka = (float)Math.Sin((1f - t) * th) / s; kb = (float)Math.Sin(t * th) / s; }
-        return Normalize(new(a.x * ka + b.x * kb, a.y * ka + b.y * kb, a.z * ka + b.z * kb, a.w * ka + b.w * kb));
     }
     public void ToAngleAxis(out float angle, out Vector3 axis)
     {
@@ -276,7 +263,6 @@ public partial struct Bounds
     public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * .5f; center = min + extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
 }
 
 public partial struct Rect
@@ -284,16 +270,12 @@ public partial struct Rect
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public Vector2 position => new(x, y);
     public Vector2 size => new(width, height);
-    public Vector2 center => new(x + width * .5f, y + height * .5f);
     public Vector2 min => new(xMin, yMin);
-    public Vector2 max => new(xMax, yMax);
     public float xMin => Math.Min(x, x + width);
     public float yMin => Math.Min(y, y + height);
     public float xMax => Math.Max(x, x + width);
     public float yMax => Math.Max(y, y + height);
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
 }
 
 public partial struct Color : IEquatable<Color>
@@ -303,7 +285,6 @@ public partial struct Color : IEquatable<Color>
     public static Color white => new(1, 1, 1, 1);
     public static Color black => new(0, 0, 0, 1);
     public static Color clear => new(0, 0, 0, 0);
-    public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
     public static bool operator ==(Color x, Color y) => Math.Abs(x.r - y.r) + Math.Abs(x.g - y.g) + Math.Abs(x.b - y.b) + Math.Abs(x.a - y.a) < 1E-5f;
     public static bool operator !=(Color x, Color y) => !(x == y);
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;

@@ -29,7 +29,6 @@ public sealed partial class Mesh : Object
     }
     public Vector3[] vertices { get => Read(verts); set => verts = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
     public Vector3[] normals { get => Read(norms); set => norms = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
-    public Vector4[] tangents { get => Read(tans); set => tans = (Vector4[])(value ?? Array.Empty<Vector4>()).Clone(); }
     public Vector2[] uv { get => Read(uvs); set => uvs = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
     public Color32[] colors32 { get => Read(cols); set => cols = (Color32[])(value ?? Array.Empty<Color32>()).Clone(); }
     public BoneWeight[] boneWeights { get => Read(weights); set => weights = (BoneWeight[])(value ?? Array.Empty<BoneWeight>()).Clone(); }
@@ -44,10 +43,8 @@ public sealed partial class Mesh : Object
         set { while (subs.Count > value) subs.RemoveAt(subs.Count - 1); while (subs.Count < value) subs.Add(Array.Empty<int>()); }
     }
     public int[] triangles { get => Read(subs.SelectMany(s => s).ToArray()); set { subs = new() { Checked(value) }; RecalculateBounds(); } }
-    public int[] GetTriangles(int submesh) => Read(subs[submesh]);
     public int[] GetIndices(int submesh) => Read(subs[submesh]);
     public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true) { subs[submesh] = Checked(tris); if (calculateBounds) RecalculateBounds(); }
-    public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
     int[] Checked(int[] tris)
     {
         tris ??= Array.Empty<int>();
@@ -89,7 +86,6 @@ public sealed partial class Mesh : Object
         }
         tans = t;
     }
-    public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
     internal override void AfterClone() { subs = subs.Select(s => (int[])s.Clone()).ToList(); isReadable = true; }
 
     // Read-back layout: one interleaved stream 0 holding the present position, normal and uv attributes, all Float32.
@@ -133,7 +129,6 @@ public sealed partial class GraphicsBuffer : IDisposable
     public int stride { get; }
     public void GetData(Array target) => Buffer.BlockCopy(data, 0, target, 0, Math.Min(data.Length, Buffer.ByteLength(target)));
     public void Dispose() { }
-    public void Release() { }
 }
 
 public partial struct BoneWeight
@@ -145,10 +140,4 @@ public partial struct BoneWeight
 public sealed partial class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-    public Mesh mesh
-    {
-        get { if (sharedMesh && !owned) { sharedMesh = Instantiate(sharedMesh); owned = true; } return sharedMesh; }
-        set { sharedMesh = value; owned = false; }
-    }
-    bool owned;
 }

@@ -53,10 +53,8 @@ public partial class Object
     }
 
     public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, false, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, false, (position, rotation));
 
     static T Clone<T>(T original, Transform parent, bool worldStays, (Vector3 p, Quaternion r)? place) where T : Object
     {
@@ -187,13 +185,3 @@ public partial class DefaultExecutionOrder : Attribute
     public DefaultExecutionOrder(int order) { this.order = order; }
     public int order { get; }
 }
-
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public partial class RequireComponent : Attribute
-{
-    public Type m_Type0, m_Type1;
-    public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    public RequireComponent(Type a, Type b) { m_Type0 = a; m_Type1 = b; }
-}
-
-[AttributeUsage(AttributeTargets.Field)] public partial class SerializeField : Attribute { }

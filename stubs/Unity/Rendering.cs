@@ -21,23 +21,10 @@ public partial class Renderer : Component
         set { mats = mats.Length == 0 ? new Material[1] : (Material[])mats.Clone(); mats[0] = value; }
     }
     public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
-    public virtual Bounds localBounds { get; set; }
-    public Bounds bounds
-    {
-        get
-        {
-            Bounds local = localBounds; Matrix4x4 m = transform.localToWorldMatrix;
-            Bounds world = new(m.MultiplyPoint3x4(local.center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                world.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-            return world;
-        }
-    }
 }
 
 public partial class MeshRenderer : Renderer
 {
-    public override Bounds localBounds { get => GetComponent<MeshFilter>()?.sharedMesh is Mesh m && m ? m.bounds : default; set { } }
 }
 
 public partial class SkinnedMeshRenderer : Renderer
@@ -46,7 +33,7 @@ public partial class SkinnedMeshRenderer : Renderer
     public Mesh sharedMesh { get; set; }
     public Transform[] bones { get; set; } = Array.Empty<Transform>();
     public Transform rootBone { get; set; }
-    public override Bounds localBounds { get => ownBounds ?? (sharedMesh ? sharedMesh.bounds : default); set => ownBounds = value; }
+    public Bounds localBounds { get => ownBounds ?? (sharedMesh ? sharedMesh.bounds : default); set => ownBounds = value; }
 }
 
 public partial class LineRenderer : Renderer
@@ -60,11 +47,6 @@ public partial class LineRenderer : Renderer
     public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
     public void SetPosition(int index, Vector3 position) => points[index] = position;
     public Vector3 GetPosition(int index) => points[index];
-    public override Bounds localBounds
-    {
-        get { if (points.Length == 0) return default; Bounds b = new(points[0], Vector3.zero); foreach (Vector3 p in points) b.Encapsulate(p); return b; }
-        set { }
-    }
 }
 
 public partial class Material : Object
@@ -87,16 +69,10 @@ public partial class Material : Object
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
     public bool HasProperty(string name) => shader && shader.properties.Contains(name);
     public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-    public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out string v) ? v : "";
 
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     public void SetFloat(string name, float value) => floats[name] = value;
-    public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
     public void SetColor(string name, Color value) => colors[name] = value;
-    public Color GetColor(string name) => colors.TryGetValue(name, out Color v) ? v : default;
     public void SetTexture(string name, Texture value) => textures[name] = value;
-    public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture v) ? v : null;
     (Vector2 scale, Vector2 offset) Placement(string name) => placements.TryGetValue(name, out var p) ? p : (Vector2.one, Vector2.zero);
     public void SetTextureScale(string name, Vector2 value) => placements[name] = (value, Placement(name).offset);
     public void SetTextureOffset(string name, Vector2 value) => placements[name] = (Placement(name).scale, value);
@@ -174,7 +150,6 @@ public sealed partial class Texture2D : Texture
         if (data.Length - sourceDataStartIndex < pixels.Length) throw new ArgumentException("SetPixelData: not enough data provided");
         Array.Copy(data, sourceDataStartIndex, pixels, 0, pixels.Length);
     }
-    public byte[] GetRawTextureData() => (byte[])pixels.Clone();
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
     internal override void AfterClone() => pixels = (byte[])pixels.Clone();
 }
@@ -193,11 +168,8 @@ public sealed partial class Sprite : Object
     }
 }
 
-public enum LightType { Spot, Directional, Point, Area }
 public partial class Light : Behaviour
 {
-    public LightType type { get; set; } = LightType.Point;
-    public float intensity { get; set; } = 1f;
 }
 
 public partial struct LOD
@@ -210,14 +182,7 @@ public partial struct LOD
 public partial class LODGroup : Component
 {
     LOD[] lods = Array.Empty<LOD>();
-    public bool enabled { get; set; } = true;
-    public int lodCount => lods.Length;
     public LOD[] GetLODs() => lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
-    public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
 }
 
-public partial class Collider : Component
-{
-    public bool enabled { get; set; } = true;
-    public bool isTrigger { get; set; }
-}
+public partial class Collider : Component { }

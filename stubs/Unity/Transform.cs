@@ -15,10 +15,8 @@ public partial class Transform : Component, IEnumerable
     public virtual Vector3 localPosition { get => m_pos; set => m_pos = value; }
     public Quaternion localRotation { get => m_rot; set => m_rot = Quaternion.Normalize(value); }
     public Vector3 localScale { get; set; } = Vector3.one;
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
     public Transform parent { get => parentField; set => SetParent(value, true); }
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (!p) p = null;
@@ -52,7 +50,6 @@ public partial class Transform : Component, IEnumerable
         set => localRotation = parentField is null ? value : Quaternion.Inverse(parentField.rotation) * value;
     }
     public Vector3 lossyScale => parentField is null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -60,12 +57,10 @@ public partial class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
-    public Transform root { get { Transform t = this; while (t.parentField is not null) t = t.parentField; return t; } }
     public Transform Find(string path)
     {
         Transform t = this;
@@ -79,20 +74,11 @@ public partial class Transform : Component, IEnumerable
         return t;
     }
     public bool IsChildOf(Transform p) { for (Transform t = this; t is not null; t = t.parentField) if (ReferenceEquals(t, p)) return true; return false; }
-    public int GetSiblingIndex() => parentField is null ? 0 : parentField.children.IndexOf(this);
-    public void SetSiblingIndex(int index)
-    {
-        if (parentField is null) return;
-        var list = parentField.children; list.Remove(this); list.Insert(Math.Clamp(index, 0, list.Count), this);
-    }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 }
 
 public sealed partial class RectTransform : Transform
 {
-    public enum Axis { Horizontal, Vertical }
     public Vector2 anchorMin { get; set; } = new(.5f, .5f);
     public Vector2 anchorMax { get; set; } = new(.5f, .5f);
     public Vector2 anchoredPosition { get; set; }
@@ -125,11 +111,6 @@ public sealed partial class RectTransform : Transform
         get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
         set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
     }
-    public void SetSizeWithCurrentAnchors(Axis axis, float size)
-    {
-        int i = (int)axis; Vector2 s = sizeDelta;
-        s[i] = size - ParentSize[i] * (anchorMax[i] - anchorMin[i]); sizeDelta = s;
-    }
     internal override void CopyLocal(Transform from)
     {
         base.CopyLocal(from);
@@ -159,8 +140,6 @@ public static partial class RectTransformUtility
     }
 }
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 public partial class Camera : Behaviour { }
-public partial class Canvas : Behaviour { public RenderMode renderMode; public int sortingOrder; public float scaleFactor = 1f; }
 public partial class CanvasRenderer : Component { }
-public partial class CanvasGroup : Behaviour { public float alpha = 1f; public bool interactable = true, blocksRaycasts = true, ignoreParentGroups; }
+public partial class CanvasGroup : Behaviour { public bool interactable = true, blocksRaycasts = true; }

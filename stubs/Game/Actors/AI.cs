@@ -42,10 +42,6 @@ public partial class BaseAI : MonoBehaviour
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("alert", alert);
     }
 
-    public Character GetTargetCreature() => m_targetCreature;
-
-    public void SetTargetCreature(Character target) => m_targetCreature = target;
-
     public virtual void OnDamaged(float damage, Character attacker)
     {
         SetAlerted(true);

@@ -39,8 +39,6 @@ public partial class Attack
 
     public ItemDrop.ItemData GetWeapon() => m_weapon;
 
-    public Humanoid GetCharacter() => m_character;
-
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;
@@ -134,15 +132,12 @@ public partial class Attack
         Vector3 forward = m_character.GetLookDir();
         forward = new Vector3(forward.x, 0f, forward.z).normalized;
         Vector3 center = origin.position + Vector3.up * m_attackHeight;
-        bool hitAny = false;
         foreach (IDestructible target in FindTargets(m_character, center, forward, m_attackRange, m_attackAngle))
         {
             Component component = (Component)target;
             HitData hit = CreateHit(HitCenter(component), forward);
             target.Damage(hit);
-            hitAny = true;
         }
-        if (hitAny) m_character.RaiseSkill(m_weapon.m_shared.m_skillType);
     }
 
     protected void DoAreaAttack()
@@ -158,7 +153,6 @@ public partial class Attack
             Vector3 point = HitCenter(component);
             HitData hit = CreateHit(point, (point - from).normalized);
             target.Damage(hit);
-            m_character.RaiseSkill(m_weapon.m_shared.m_skillType);
         }
     }
 
@@ -186,7 +180,6 @@ public partial class Attack
             hit.m_ranged = true;
             go.GetComponent<Projectile>().Setup(m_character, dir * speed, m_attackHitNoise, hit, m_weapon, ammo);
         }
-        m_character.RaiseSkill(m_weapon.m_shared.m_skillType);
     }
 
     public static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon)
@@ -267,10 +260,6 @@ public partial class Projectile : MonoBehaviour
             Instantiate(model.gameObject, transform, false).SetActive(true);
         if (velocity.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(velocity.normalized);
     }
-
-    public Character GetOwner() => m_owner;
-
-    public Vector3 GetVelocity() => m_vel;
 
     public ItemDrop.ItemData GetSpawnItem() => m_spawnItem;
 

@@ -8,7 +8,6 @@ public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, E
 public partial interface IDestructible
 {
     void Damage(HitData hit);
-    DestructibleType GetDestructibleType();
 }
 
 public partial class Character : MonoBehaviour, IDestructible
@@ -19,7 +18,6 @@ public partial class Character : MonoBehaviour, IDestructible
 
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
-    public bool m_boss;
     public bool m_flying;
     public float m_health = 100f;
     public float m_speed = 4f;
@@ -79,19 +77,10 @@ public partial class Character : MonoBehaviour, IDestructible
 
     public float GetMaxHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
 
-    public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
-
     public void SetHealth(float health)
     {
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_nview.GetZDO().Set("health", Mathf.Clamp(health, 0f, GetMaxHealth()));
-    }
-
-    public void SetMaxHealth(float health)
-    {
-        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        m_nview.GetZDO().Set("max_health", health);
-        if (GetHealth() > health) SetHealth(health);
     }
 
     public bool IsDead() => m_dead;
@@ -100,20 +89,11 @@ public partial class Character : MonoBehaviour, IDestructible
 
     public bool IsTamed() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool("tamed");
 
-    public void SetTamed(bool tamed)
-    {
-        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("tamed", tamed);
-    }
-
-    public bool IsBoss() => m_boss;
-
     public bool IsFlying() => m_flying;
 
     public virtual bool IsSwimming() => m_swimming;
 
     public virtual bool IsTeleporting() => false;
-
-    public virtual bool IsAttached() => false;
 
     public virtual bool InAttack() => false;
 
@@ -122,8 +102,6 @@ public partial class Character : MonoBehaviour, IDestructible
     public virtual bool HaveStamina(float amount = 0f) => true;
 
     public virtual bool UseStamina(float amount) => true;
-
-    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
@@ -137,8 +115,6 @@ public partial class Character : MonoBehaviour, IDestructible
 
     public BaseAI GetBaseAI() => m_baseAI;
 
-    public SEMan GetSEMan() => m_seman;
-
     public ZSyncAnimation GetZAnim() => m_zanim;
 
     public Vector3 GetLookDir() => m_lookDir.sqrMagnitude > 0.0001f ? m_lookDir.normalized : transform.forward;
@@ -151,8 +127,6 @@ public partial class Character : MonoBehaviour, IDestructible
     }
 
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (m_height * 0.5f);
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Character;
 
     public short FindWeakSpotIndex(Collider c)
     {

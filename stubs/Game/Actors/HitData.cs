@@ -15,10 +15,6 @@ public partial class HitData
 
         public DamageTypes Clone() => this;
 
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-
         public float GetTotalBlockableDamage() => m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -97,8 +93,6 @@ public partial class HitData
     }
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-
-    public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
 
     public float GetTotalBlockableDamage() => m_damage.GetTotalBlockableDamage();
 

@@ -267,8 +267,6 @@ public partial class Humanoid : Character
 
     public override bool IsBlocking() => m_blocking && GetCurrentBlocker() != null;
 
-    public int GetLastBlockOutcome() => m_lastBlockOutcome;
-
     // Takes the blow on the shield (or weapon): a parry inside m_parryWindow multiplies the block power, stamina pays
     // for it, the absorbed part leaves the hit; outcome 0 failed or guard broken, 1 blocked, 2 parried.
     // One expression so that the debug build keeps its locals in declaration order and ends with a single `ldc.i4.1; ret`:

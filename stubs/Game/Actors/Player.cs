@@ -21,13 +21,11 @@ public partial class Player : Humanoid
     protected float m_stamina = 100f;
     protected CraftingStation m_currentStation;
     protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
-    protected Skills m_skills;
 
     protected override void Awake()
     {
         base.Awake();
         m_faction = Faction.Players;
-        m_skills = GetComponent<Skills>();
         m_stamina = m_maxStamina;
         s_players.Add(this);
     }
@@ -71,7 +69,7 @@ public partial class Player : Humanoid
 
     public override bool IsTeleporting() => m_teleporting;
 
-    public override bool IsAttached() => m_attached;
+    public bool IsAttached() => m_attached;
 
     public bool InBed() => m_inBed;
 
@@ -83,8 +81,6 @@ public partial class Player : Humanoid
 
     public override bool InAttack() => base.InAttack();
 
-    public float GetStamina() => m_stamina;
-
     public override bool HaveStamina(float amount = 0f) => m_stamina >= amount;
 
     public override bool UseStamina(float amount)
@@ -94,13 +90,6 @@ public partial class Player : Humanoid
         m_stamina = Mathf.Max(0f, m_stamina - amount);
         return enough;
     }
-
-    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
-    {
-        if (m_skills) m_skills.RaiseSkill(skill, value);
-    }
-
-    public Skills GetSkills() => m_skills;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -160,8 +149,6 @@ public partial class Player : Humanoid
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
             if (recipe && recipe.m_enabled && recipe.m_item) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }
-
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
     public void Save(ZPackage pkg)
     {

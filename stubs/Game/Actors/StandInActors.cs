@@ -253,7 +253,6 @@ public static partial class StandInActors
         GameObject go = NewPrefab("Player");
         go.AddComponent<ZNetView>();
         go.AddComponent<ZSyncAnimation>();
-        go.AddComponent<Skills>();
         VisEquipment vis = go.AddComponent<VisEquipment>();
         go.AddComponent<Player>().m_name = "Player";
         Transform visual = Child(go.transform, "Visual", Vector3.zero);

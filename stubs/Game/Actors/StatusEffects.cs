@@ -18,10 +18,6 @@ public partial class StatusEffect : ScriptableObject
 
     public void ResetTime() => m_time = 0f;
 
-    public float GetRemaningTime() => m_ttl - m_time;
-
-    public Character GetCharacter() => m_character;
-
     public virtual void Stop() { }
 
     // Applies one tick of damage-over-time to the owner of the effect.
@@ -126,11 +122,7 @@ public partial class SEMan
         m_nview = nview;
     }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
     public StatusEffect GetStatusEffect(string name) => m_statusEffects.Find(e => e && e.m_name == name);
-
-    public bool HaveStatusEffect(string name) => GetStatusEffect(name) != null;
 
     public StatusEffect AddStatusEffect(string name, bool resetTime = false)
     {

@@ -202,10 +202,6 @@ public partial class ZSyncAnimation : MonoBehaviour
     }
 
     public bool GetBool(string name) => m_bools.TryGetValue(name, out bool value) && value;
-
-    public float GetFloat(string name) => m_floats.TryGetValue(name, out float value) ? value : 0f;
-
-    public List<string> GetTriggers() => m_triggers;
 }
 
 // Sits beside the character's Animator: the attack clip's event lands the blow. Without clips, a played attack

@@ -24,8 +24,6 @@ public partial class DropTable
 
     public DropTable Clone() => new DropTable { m_drops = new List<DropData>(m_drops), m_dropMin = m_dropMin, m_dropMax = m_dropMax, m_dropChance = m_dropChance, m_oneOfEach = m_oneOfEach };
 
-    public bool IsEmpty() => m_drops.Count == 0;
-
     public List<KeyValuePair<GameObject, int>> GetDropListItems()
     {
         var result = new List<KeyValuePair<GameObject, int>>();
@@ -79,8 +77,6 @@ public partial class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects() => Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab);
-
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
         var created = new List<GameObject>();
@@ -100,7 +96,6 @@ public partial class EffectList
 // Scales an effect's particles with its strength; items may carry it on their models.
 public partial class ParticleIntensityScaler : MonoBehaviour
 {
-    public float m_intensity = 1f;
 }
 
 // Drops its table's items when the object it sits on is destroyed by damage.
@@ -128,8 +123,6 @@ public abstract partial class HealthObject : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
         if (m_nview && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
-
-    public virtual DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
 
@@ -167,8 +160,6 @@ public partial class Destructible : HealthObject
 
     protected override void Awake() => base.Awake();
 
-    public override DestructibleType GetDestructibleType() => m_destructibleType;
-
     protected new void RPC_Damage(long sender, HitData hit) => base.RPC_Damage(sender, hit);
 
     protected override void Destroyed(HitData hit)
@@ -188,8 +179,6 @@ public partial class TreeBase : HealthObject
 
     protected override void Awake() => base.Awake();
 
-    public override DestructibleType GetDestructibleType() => DestructibleType.Tree;
-
     protected new void RPC_Damage(long sender, HitData hit) => base.RPC_Damage(sender, hit);
 
     protected override void Destroyed(HitData hit)
@@ -207,8 +196,6 @@ public partial class TreeLog : HealthObject
     public GameObject m_subLogPrefab;
 
     public TreeLog() => m_damages = StandInActors.ChopOnly();
-
-    public override DestructibleType GetDestructibleType() => DestructibleType.Tree;
 
     protected override void Destroyed(HitData hit)
     {
@@ -247,8 +234,6 @@ public partial class MineRock : MonoBehaviour, IDestructible
         m_nview.Register<HitData, int>("Hit", RPC_Hit);
         for (int i = 0; i < m_hitAreas.Length; i++) m_hitAreas[i].gameObject.SetActive(GetAreaHealth(i) > 0f);
     }
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     public float GetHealth() => m_health;
 
@@ -312,10 +297,6 @@ public partial class MineRock5 : MonoBehaviour, IDestructible
         }
         m_nview.Register<HitData, int>("RPC_Damage", RPC_Damage);
     }
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
-
-    public float GetAreaHealth(int index) => index >= 0 && index < m_hitAreas.Count ? m_hitAreas[index].m_health : 0f;
 
     public int GetAreaIndex(Vector3 point) =>
         StandInActors.NearestArea(m_hitAreas.ConvertAll(a => a.m_transform).ToArray(), point, i => m_hitAreas[i].m_health > 0f);

@@ -44,7 +44,6 @@ public partial class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject prefab) ? prefab : null;
-    public GameObject GetItemPrefab(ItemDrop.ItemData.SharedData shared) => shared != null && m_itemByData.TryGetValue(shared, out GameObject prefab) ? prefab : null;
 
     public Recipe GetRecipe(ItemDrop.ItemData item)
     {
@@ -71,7 +70,6 @@ public partial class Recipe : ScriptableObject
 public partial class Piece : MonoBehaviour
 {
     public string m_name = "";
-    public Requirement[] m_resources = new Requirement[0];
 
     [Serializable]
     public partial class Requirement
@@ -122,7 +120,6 @@ public partial class ItemStand : MonoBehaviour
     private void Update() => UpdateVisual();
 
     public bool HaveAttachment() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_item) != "";
-    public string GetAttachedItem() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_item) : "";
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {

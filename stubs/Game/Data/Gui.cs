@@ -59,7 +59,6 @@ public partial class InventoryGui : MonoBehaviour
     private void OnDestroy() { if (ReferenceEquals(instance, this)) instance = null; }
 
     public static bool IsVisible() => instance && instance.m_visible;
-    public bool IsContainerOpen() => m_currentContainer != null;
 
     public void Show(Inventory container = null)
     {
@@ -341,7 +340,6 @@ public partial class InventoryGrid : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetItem(Vector2i pos) => m_inventory?.GetItemAt(pos.x, pos.y);
-    public List<Element> GetElements() => m_elements;
 
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
@@ -430,7 +428,6 @@ public partial class InventoryGrid : MonoBehaviour
     // Pointer input for the host: a click, right-click or release on a cell.
     public void Click(Vector2i pos, Modifier modifier = Modifier.Select) => m_onSelected?.Invoke(this, GetItem(pos), pos, modifier);
     public void RightClick(Vector2i pos) => m_onRightClick?.Invoke(this, GetItem(pos), pos);
-    public void Release(Vector2i pos) => m_onReleased?.Invoke(this, GetItem(pos), pos);
 }
 
 public partial class InventoryElement : MonoBehaviour
@@ -557,10 +554,4 @@ public partial class GameCamera
 {
     public static bool m_freeFly;
     public static bool InFreeFly() => m_freeFly;
-}
-
-public partial class Localization
-{
-    public static Localization instance { get; } = new Localization();
-    public string Localize(string text) => text;
 }

@@ -9,7 +9,6 @@ using UnityEngine;
 [Serializable]
 public partial struct Vector2i : IEquatable<Vector2i>
 {
-    public static readonly Vector2i zero = new Vector2i(0, 0);
     public int x;
     public int y;
 
@@ -54,8 +53,6 @@ public partial class ItemDrop : MonoBehaviour
     }
 
     private void OnDestroy() => s_instances.Remove(this);
-
-    public bool CanPickup() => !m_nview || m_nview.IsValid();
 
     public void Save()
     {
@@ -160,8 +157,6 @@ public partial class ItemDrop : MonoBehaviour
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
         public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
         public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
-        public float GetBlockPower(float skillFactor) => GetBaseBlockPower() * (1f + skillFactor * 0.5f);
-        public float GetDeflectionForce() => GetDeflectionForce(m_quality);
         public float GetDeflectionForce(int quality) => m_shared.m_deflectionForce + Math.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality);
 
@@ -179,9 +174,6 @@ public partial class ItemDrop : MonoBehaviour
 
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Torch;
         public bool IsTwoHanded() => m_shared.m_itemType is ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow;
-        public bool IsEquipable() => IsWeapon() || m_shared.m_itemType is ItemType.Shield or ItemType.Ammo or ItemType.Tool or ItemType.Utility or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Hands or ItemType.Shoulder;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null;
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null;
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
 
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, stackOverride);
@@ -237,7 +229,6 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxQuality = 1;
             public float m_scaleByQuality;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_questItem;
             public int m_variants;
             public Skills.SkillType m_skillType;
@@ -252,7 +243,6 @@ public partial class ItemDrop : MonoBehaviour
             public float m_deflectionForcePerLevel;
             public float m_timedBlockBonus = 1.5f;
             public bool m_useDurability;
-            public float m_useDurabilityDrain = 1f;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_movementModifier;
@@ -283,7 +273,6 @@ public partial class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -300,8 +289,6 @@ public partial class Inventory
     }
 
     public bool ContainsItem(ItemDrop.ItemData item) => item != null && m_inventory.Contains(item);
-    public int NrOfItems() => m_inventory.Count;
-    public float GetTotalWeight() { float total = 0f; foreach (ItemDrop.ItemData item in m_inventory) total += item.GetWeight(); return total; }
 
     public int CountItems(string name, int quality = -1)
     {
@@ -311,13 +298,6 @@ public partial class Inventory
         return count;
     }
 
-    public ItemDrop.ItemData GetAmmoItem(string ammoName)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && item.m_shared.m_ammoType == ammoName && item.m_stack > 0) return item;
-        return null;
-    }
-
     public int GetEmptySlots()
     {
         int used = 0;
@@ -325,8 +305,6 @@ public partial class Inventory
             if (item.m_gridPos.x >= 0 && item.m_gridPos.x < m_width && item.m_gridPos.y >= 0 && item.m_gridPos.y < m_height) used++;
         return m_width * m_height - used;
     }
-
-    public bool HaveEmptySlot() => FindEmptySlot().x >= 0;
 
     private Vector2i FindEmptySlot()
     {
@@ -464,8 +442,6 @@ public partial class Inventory
         Changed(false, false);
         return true;
     }
-
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
     // Takes amount of the named item, smallest stacks first.
     public void RemoveItem(string name, int amount, int itemQuality = -1)

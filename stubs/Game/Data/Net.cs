@@ -38,11 +38,6 @@ public static partial class ZDOVars
     public static readonly int s_item = "item".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
 }
 
 public partial class ZPackage
@@ -89,49 +84,23 @@ public partial class ZPackage
 
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
 
     public void Write(int value) => m_writer.Write(value);
-    public void Write(uint value) => m_writer.Write(value);
     public void Write(long value) => m_writer.Write(value);
-    public void Write(ulong value) => m_writer.Write(value);
-    public void Write(short value) => m_writer.Write(value);
-    public void Write(byte value) => m_writer.Write(value);
     public void Write(float value) => m_writer.Write(value);
-    public void Write(double value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value ?? "");
-    public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
-    public void Write(ZPackage package) => Write(package.GetArray());
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(Vector2i value) { m_writer.Write(value.x); m_writer.Write(value.y); }
-    public void Write(Vector3 value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); }
-    public void Write(Quaternion value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); m_writer.Write(value.w); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
-    public short ReadShort() => m_reader.ReadInt16();
-    public byte ReadByte() => m_reader.ReadByte();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
 
-    public byte[] ReadByteArray()
-    {
-        int count = m_reader.ReadInt32();
-        if (count < 0 || count > m_stream.Length - m_stream.Position) throw new EndOfStreamException("Byte array past the end of the package");
-        return m_reader.ReadBytes(count);
-    }
-
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 }
 
 public readonly partial struct ZDOID : IEquatable<ZDOID>
@@ -167,8 +136,6 @@ public partial class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vectors = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quaternions = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     public uint DataRevision;
     internal bool m_destroyed;
@@ -181,14 +148,9 @@ public partial class ZDO
 
     public bool IsValid() => !m_destroyed;
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long owner) { m_owner = owner; DataRevision++; }
-    public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
 
     private void Put<T>(Dictionary<int, T> map, int hash, T value) { map[hash] = value; DataRevision++; }
@@ -199,16 +161,12 @@ public partial class ZDO
     public void Set(int hash, float value) => Put(m_floats, hash, value);
     public void Set(int hash, string value) => Put(m_strings, hash, value ?? "");
     public void Set(int hash, bool value) => Put(m_ints, hash, value ? 1 : 0);
-    public void Set(int hash, Vector3 value) => Put(m_vectors, hash, value);
-    public void Set(int hash, Quaternion value) => Put(m_quaternions, hash, value);
     public void Set(int hash, byte[] value) => Put(m_byteArrays, hash, value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public int GetInt(int hash, int defaultValue = 0) => Take(m_ints, hash, defaultValue);
@@ -216,16 +174,12 @@ public partial class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => Take(m_floats, hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Take(m_strings, hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Take(m_ints, hash, defaultValue ? 1 : 0) != 0;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Take(m_vectors, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Take(m_quaternions, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Take(m_byteArrays, hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 }
 
@@ -267,13 +221,9 @@ public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public long m_worldUID;
-    public bool m_isServer = true;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (ReferenceEquals(instance, this)) instance = null; }
-    public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
     public long GetWorldUID() => m_worldUID;
     public double GetTimeSeconds() => Time.time;
 }
@@ -323,12 +273,7 @@ public partial class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
 
     // Only this process's peer exists: calls for it or for everybody run here, calls for another peer are dropped.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
@@ -336,21 +281,12 @@ public partial class ZRoutedRpc
         if (targetPeerID != Everybody && targetPeerID != m_id) return;
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate handler)) RpcDelivery.Invoke(handler, methodName, m_id, parameters);
     }
-
-    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
-    {
-        if (targetPeerID != Everybody && targetPeerID != m_id) return;
-        GameObject target = ZNetScene.instance ? ZNetScene.instance.FindInstance(targetZDO) : null;
-        ZNetView view = target ? target.GetComponent<ZNetView>() : null;
-        if (view) view.Receive(methodName, m_id, parameters);
-    }
 }
 
 public partial class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public static bool m_forceDisableInit;
-    public bool m_persistent = true;
     [NonSerialized] private ZDO m_zdo;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -370,16 +306,11 @@ public partial class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
-    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Sends to the object's owner; every object lives in this process, so the handler registered here runs.
     public void InvokeRPC(string method, params object[] parameters)

@@ -27,28 +27,14 @@ public partial class Terminal : MonoBehaviour
     // Creating a command registers it under its lower-case name, replacing any earlier one.
     public partial class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
-        public bool IsSecret;
-        public bool AllowInDevBuild;
-        public bool RemoteCommand;
         private ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
             bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool remoteCommand = false)
         {
-            Command = command;
-            Description = description;
             this.action = action;
             IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
-            IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            RemoteCommand = remoteCommand;
             commands[command.ToLowerInvariant()] = this;
         }
 
@@ -62,19 +48,12 @@ public partial class Terminal : MonoBehaviour
     static Terminal()
     {
         new ConsoleCommand("devcommands", "Toggles cheats", DevCommands);
-        new ConsoleCommand("help", "Lists the commands", Help);
     }
 
     private static void DevCommands(ConsoleEventArgs args)
     {
         m_cheat = !m_cheat;
         args.Context?.AddString("Dev commands: " + m_cheat);
-    }
-
-    private static void Help(ConsoleEventArgs args)
-    {
-        foreach (ConsoleCommand command in commands.Values)
-            if (!command.IsSecret && (!command.IsCheat || args.Context.IsCheatsEnabled())) args.Context.AddString(command.Command + " - " + command.Description);
     }
 
     public bool IsCheatsEnabled() => m_cheat;

@@ -283,7 +283,6 @@ public static partial class StandInWorld
     {
         GameObject gui = new GameObject("GUI", typeof(RectTransform));
         gui.transform.SetParent(Root.transform, false);
-        gui.AddComponent<Canvas>();
 
         RectTransform element = Ui<RectTransform>("InventoryElement", Prefabs);
         element.sizeDelta = new Vector2(64f, 64f);
