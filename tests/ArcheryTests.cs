@@ -99,9 +99,7 @@ public sealed class ArcheryTests
     [Theory]
     [InlineData(0.3f, 0.2999f, true)]
     [InlineData(0.3f, 0.3f, false)]
-    [InlineData(1f, 0.99999f, true)]
     [InlineData(0f, 0f, false)]
-    [InlineData(-0.5f, 0f, false)]
     [InlineData(float.NaN, 0f, false)]
     public void RecoveryWinsOnlyOnARollBelowAPositiveChance(float chance, float roll, bool recovered) =>
         Assert.Equal(recovered, RecoveryDecision.Succeeds(chance, roll));

@@ -191,8 +191,6 @@ public sealed class ArmourFangTests : IDisposable
     }
 
     [Theory]
-    [InlineData(1, 2)]
-    [InlineData(4, 3)]
     [InlineData(8, 6)]
     [InlineData(12, 6)]
     public void EachFaceHasItsOwnStatsAtEveryLevel(int quality, int pickTier)

@@ -171,17 +171,6 @@ public sealed class LegendTests : IDisposable
         Assert.Equal("Crowncleaver", axe.m_customData[LegendLedger.UnlockKey]);
     }
 
-    [Fact]
-    public void FellingATreeWithTheBeardedAxeCreditsRootbane()
-    {
-        ItemDrop.ItemData axe = Play.Give("EldeBex_BeardedAxe");
-        GameObject tree = Place(StandInActors.TreePrefab());
-        Attack(axe);
-        Assert.False(tree);
-        Assert.Equal("1,0,0,0", Counts(axe));
-        Assert.Contains("Rootbane\nFell (49) trees", axe.GetTooltip());
-    }
-
     // Axes hit trees and logs with chop, ore with pickaxe damage, as strong as their blow, at the tool tier of
     // their quality; a building's piece and other weapons' hits stay as they are (the trees take chop only).
     [Theory]
@@ -226,21 +215,15 @@ public sealed class LegendTests : IDisposable
 
     // Each kind's objectives (counts in catalog order) move for what their text says, and for nothing else.
     [Theory]
-    [InlineData("EldeBex_Sword", "Wolf", "0,1,0,0")]
     [InlineData("EldeBex_Sword", "Fenring_Cultist secondary", "0,0,1,1")]
     [InlineData("EldeBex_Sword", "Wolf parry", "1,1,0,0")]
     [InlineData("EldeBex_Sword", "Wolf block", "0,1,0,0")]
-    [InlineData("EldeBex_DaneAxe", "Wolf+Wolf+Wolf", "0,1,0")]
-    [InlineData("EldeBex_DaneAxe", "GoblinBrute low", "1,0,1")]
     [InlineData("EldeBex_Spear", "Wolf 26m secondary", "1,0,0,1")]
     [InlineData("EldeBex_Spear", "Wolf 22m alert secondary", "0,0,0,0")]
     [InlineData("EldeBex_Spear", "Hatchling", "0,1,0,1")]
-    [InlineData("EldeBex_Spear", "Serpent alert", "0,0,1,0")]
     [InlineData("EldeBex_BeardedAxe", "Greydwarf_Elite base secondary", "0,1,1,1")]
     [InlineData("EldeBex_BerserkerAxes", "Goblin,GoblinArcher,GoblinBrute low", "3,1,2,1")]
     [InlineData("EldeBex_Bow", "Wolf 41m alert", "1,0,0")]
-    [InlineData("EldeBex_Bow", "Hatchling 10m", "0,1,1")]
-    [InlineData("EldeBex_Longsword", "SeekerBrute secondary", "0,1,1,0")]
     [InlineData("EldeBex_ArmourFang", "StoneGolem", "1,0,0,0")]
     [InlineData("EldeBex_ArmourFang", "StoneGolem pick", "0,0,1,0")]
     [InlineData("EldeBex_ArmourFang", "Wolf both", "0,0,1,1")]

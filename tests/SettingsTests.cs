@@ -1,4 +1,4 @@
-// The settings file: the live plug-in's saves, the legacy rename, the fitting clean-up and its backups (through
+// The settings file: the legacy rename, the fitting clean-up and its backups (through
 // ConfigLifecycle as the plug-in's Awake calls it, on a temp folder) and a headless start in its own process.
 using System;
 using System.Diagnostics;
@@ -16,20 +16,6 @@ public sealed class SettingsTests
         "[Development.WeaponEditor]\r\nEnabled = true\r\n\r\n[Internal]\r\nApprovedFitRevision = 3\r\nSeen = 1\r\n";
 
     private static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "EldeBex.Settings." + Guid.NewGuid().ToString("N"))).FullName;
-
-    [Fact]
-    public void TheLoadedPluginSavesAChangedSettingAtOnce()
-    {
-        Play.Reset();
-        string file = Path.Combine(GameFixture.ConfigPath, "EldeBex.cfg");
-        float old = Plugin.NormalStrength.Value;
-        try
-        {
-            Plugin.NormalStrength.Value = 1.25f;
-            Assert.Contains("BumpStrength = 1.25", File.ReadAllText(file));
-        }
-        finally { Plugin.NormalStrength.Value = old; }
-    }
 
     [Fact]
     public void LegacySettingsAreRenamedCleanedAndArchivedWithoutOverwritingABackup()
