@@ -9,7 +9,6 @@ namespace UnityEngine;
 public sealed partial class Mesh : Object
 {
     Vector3[] verts = Array.Empty<Vector3>(), norms = Array.Empty<Vector3>();
-    Vector4[] tans = Array.Empty<Vector4>();
     Vector2[] uvs = Array.Empty<Vector2>();
     Color32[] cols = Array.Empty<Color32>();
     BoneWeight[] weights = Array.Empty<BoneWeight>();
@@ -76,16 +75,7 @@ public sealed partial class Mesh : Object
             }
         norms = n.Select(v => v.normalized).ToArray();
     }
-    public void RecalculateTangents()
-    {
-        var t = new Vector4[verts.Length];
-        for (int i = 0; i < t.Length; i++)
-        {
-            Vector3 n = i < norms.Length ? norms[i] : Vector3.up, a = Vector3.Cross(n, Math.Abs(n.y) < .99f ? Vector3.up : Vector3.right).normalized;
-            t[i] = new Vector4(a.x, a.y, a.z, 1f);
-        }
-        tans = t;
-    }
+    public void RecalculateTangents() { }
     internal override void AfterClone() { subs = subs.Select(s => (int[])s.Clone()).ToList(); isReadable = true; }
 
     // Read-back layout: one interleaved stream 0 holding the present position, normal and uv attributes, all Float32.

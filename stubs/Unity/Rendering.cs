@@ -52,8 +52,6 @@ public partial class LineRenderer : Renderer
 public partial class Material : Object
 {
     Dictionary<string, float> floats = new();
-    Dictionary<string, Color> colors = new();
-    Dictionary<string, Texture> textures = new();
     Dictionary<string, (Vector2 scale, Vector2 offset)> placements = new();
     Dictionary<string, string> tags = new();
     HashSet<string> keywords = new();
@@ -71,14 +69,14 @@ public partial class Material : Object
     public void SetOverrideTag(string tag, string value) => tags[tag] = value;
 
     public void SetFloat(string name, float value) => floats[name] = value;
-    public void SetColor(string name, Color value) => colors[name] = value;
-    public void SetTexture(string name, Texture value) => textures[name] = value;
+    public void SetColor(string name, Color value) { }
+    public void SetTexture(string name, Texture value) { }
     (Vector2 scale, Vector2 offset) Placement(string name) => placements.TryGetValue(name, out var p) ? p : (Vector2.one, Vector2.zero);
     public void SetTextureScale(string name, Vector2 value) => placements[name] = (value, Placement(name).offset);
     public void SetTextureOffset(string name, Vector2 value) => placements[name] = (Placement(name).scale, value);
     public void CopyPropertiesFromMaterial(Material m)
     {
-        floats = new(m.floats); colors = new(m.colors); textures = new(m.textures);
+        floats = new(m.floats);
         placements = new(m.placements); tags = new(m.tags); keywords = new(m.keywords); globalIlluminationFlags = m.globalIlluminationFlags;
     }
     internal override void AfterClone() => CopyPropertiesFromMaterial(this);

@@ -20,7 +20,6 @@ public partial class Player : Humanoid
     protected bool m_crouchToggled;
     protected float m_stamina = 100f;
     protected CraftingStation m_currentStation;
-    protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
 
     protected override void Awake()
     {
@@ -143,12 +142,7 @@ public partial class Player : Humanoid
 
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
 
-    public void UpdateKnownRecipesList()
-    {
-        if (!ObjectDB.instance) return;
-        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
-            if (recipe && recipe.m_enabled && recipe.m_item) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
-    }
+    public void UpdateKnownRecipesList() { }
 
     public void Save(ZPackage pkg)
     {

@@ -149,8 +149,6 @@ public partial class ZSyncAnimation : MonoBehaviour
     protected Animator m_animator;
     protected ZNetView m_nview;
     protected readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-    protected readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
-    protected readonly List<string> m_triggers = new List<string>();
     private static readonly HashSet<string> s_boolNames = new HashSet<string>(), s_floatNames = new HashSet<string>();
 
     private void Awake()
@@ -176,13 +174,11 @@ public partial class ZSyncAnimation : MonoBehaviour
 
     private void SetLocal(string name, float value)
     {
-        m_floats[name] = value;
         if (m_animator) m_animator.SetFloat(name, value);
     }
 
     public void SetTrigger(string name)
     {
-        m_triggers.Add(name);
         if (m_animator) m_animator.SetTrigger(name);
         if (GetComponentInChildren<CharacterAnimEvent>() is CharacterAnimEvent animEvent && animEvent) animEvent.Play(name);
     }
