@@ -81,6 +81,9 @@ public sealed class CarrierTests : System.IDisposable
             Assert.True(mine.GetBool(Carrier.Net));
             theirs.Set(Carrier.Net.GetStableHashCode(), true);
             foreach (string key in Carrier.NetSlots) theirs.Set(key.GetStableHashCode(), mine.GetString(key));
+            // Database templates need not know their own prefab; the other player's spears are drawn all the same.
+            foreach (string spear in new[] { "SpearWolfFang", "EldeBex_Spear" })
+                ObjectDB.instance.GetItemPrefab(spear).GetComponent<ItemDrop>().m_itemData.m_dropPrefab = null;
             Play.Step(30);
             foreach (Player player in new[] { Play.Me, other })
             {
@@ -91,6 +94,7 @@ public sealed class CarrierTests : System.IDisposable
         }
         finally
         {
+            ObjectDB.instance.UpdateRegisters();
             Object.Destroy(other.gameObject);
         }
         // Saved with the player and loaded again: the carrier comes back worn, with its spears.

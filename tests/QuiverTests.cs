@@ -40,7 +40,10 @@ public sealed class QuiverTests : System.IDisposable
         Transform model = NordeTor.BackpackPlugin.GetPackRoot(Play.Me).Find("BackpackSpring/NordeTor_Quiver");
         Assert.True(model.gameObject.activeInHierarchy);
         Transform arrow = model.Find("QuiverSlot1Arrow1");
-        Assert.NotNull(model.Find("QuiverSlot0Arrow1/NativeArrowShaftAndFletching"));
+        Transform tail = model.Find("QuiverSlot0Arrow1/NativeArrowShaftAndFletching");
+        // Each arrow hangs from its tail end: the kept shaft lies below the slot's pivot.
+        Vector3 shaft = tail.GetComponentInChildren<MeshFilter>().sharedMesh.bounds.center;
+        Assert.True(tail.parent.InverseTransformPoint(tail.TransformPoint(shaft)).y < 0f);
         Quaternion rest = arrow.localRotation;
         Vector3 home = Play.Me.transform.position;
         for (int i = 0; i < 10; i++)

@@ -393,6 +393,9 @@ namespace EldeBex
                                 remote[index] = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData.Clone() : null;
                                 if (remote[index] != null)
                                 {
+                                    // Database templates need not know their prefab; the name is
+                                    // compared above and drawn by BindItems.
+                                    remote[index].m_dropPrefab = prefab;
                                     remote[index].m_quality = quality;
                                     remote[index].m_variant = variant;
                                     // Only one spear is drawn per slot, whatever stack size is

@@ -366,7 +366,7 @@ namespace EldeBex
             // Only hits that actually lowered health on the owner count; zero, NaN or non-positive
             // prior health records nothing.
             if (!Owned(target) || before <= 0f || float.IsNaN(before) || !(target.GetHealth() < before)) return;
-            Source source = Provenance(hit);
+            Source source = current?.Anonymous == true ? null : Provenance(hit);
             if (source != null) { QuestRuntime.Accepted(target, source.Legend); Add(target, source); return; }
             // Status pulses carry no hit provenance, so every source attached to the effect is
             // credited through the anonymous scope.

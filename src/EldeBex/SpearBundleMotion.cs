@@ -8,12 +8,12 @@ namespace EldeBex {
     internal sealed class SpearBundleMotion : MonoBehaviour {
         private readonly Transform[] pivots = new Transform[3]; private readonly Vector3[] rests = new Vector3[3];
         private readonly SpearSpringState[] states = new SpearSpringState[3];
-        private Vector3 previousPosition, previousVelocity; private Quaternion previousRotation; private bool sampled;
+        private Vector3 previousPosition, previousVelocity; private Quaternion previousRotation; private bool sampled, velocityKnown;
 
         internal void Bind(int index, Transform pivot) { pivots[index] = pivot; rests[index] = pivot.localPosition; }
         private void OnEnable() { sampled = false; }
         private void ResetMotion(Vector3 position, Quaternion rotation) {
-            sampled = true; previousPosition = position; previousRotation = rotation; previousVelocity = Vector3.zero;
+            sampled = true; velocityKnown = false; previousPosition = position; previousRotation = rotation; previousVelocity = Vector3.zero;
             for (int i = 0; i < 3; i++) { states[i] = default(SpearSpringState); Apply(i); }
         }
 
@@ -23,6 +23,8 @@ namespace EldeBex {
             // reset the motion instead of turning it into a huge acceleration.
             if (!sampled || dt <= 0f || dt > 0.1f || (position - previousPosition).sqrMagnitude > 1f) { ResetMotion(position, rotation); return; }
             var velocity = (position - previousPosition) / dt;
+            // The first velocity after a reset is only a baseline, so steady motion is not read as a jolt.
+            if (!velocityKnown) { previousVelocity = velocity; velocityKnown = true; }
             var acceleration = transform.InverseTransformDirection((velocity - previousVelocity) / dt);
             var delta = Quaternion.Inverse(previousRotation) * rotation; delta.ToAngleAxis(out float angle, out Vector3 axis);
             // ToAngleAxis returns 0 to 360 degrees; wrapping gives the shorter signed turn.

@@ -193,6 +193,7 @@ internal static class WeaponQuality
             if (d.Kind == "Dane" || d.ProgressiveParry)
                 shared.m_timedBlockBonus = SteelProgression.ParryBonus(displayQuality);
             if (d.ParryStart.HasValue) shared.m_timedBlockBonus = WeaponStatCurve.Parry(d, displayQuality);
+            if (d.FixedParry.HasValue) shared.m_timedBlockBonus = d.FixedParry.Value;
             if (d.KnockbackEnd.HasValue) shared.m_attackForce = WeaponStatCurve.Knockback(d, displayQuality);
             if (d.MovementEnd.HasValue) shared.m_movementModifier = WeaponStatCurve.Movement(d, displayQuality);
             if (!d.BlockStart.HasValue && d.BlockEnd.HasValue && displayQuality == 10)

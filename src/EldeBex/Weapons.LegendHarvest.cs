@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
@@ -72,6 +73,10 @@ internal static class LegendHarvest
     private static readonly Dictionary<ZDOID, Expected> pending = new();
     private static readonly Queue<ZDOID> pendingOrder = new();
     private static ZRoutedRpc router;
+    /// <summary>
+    /// Views that already carry the damage handler; a view takes each RPC name only once.
+    /// </summary>
+    private static readonly ConditionalWeakTable<ZNetView, Component> registered = new();
     private static readonly HashSet<string> MineralDrops = new(StringComparer.Ordinal)
     {
         "CopperOre", "TinOre", "IronScrap", "SilverOre",
@@ -203,10 +208,11 @@ internal static class LegendHarvest
 
     internal static void Register(Component target)
     {
-        if (View(target) is { } view && view.IsValid())
+        if (View(target) is { } view && view.IsValid() && !registered.TryGetValue(view, out _))
         {
             // Damage arrives only at the object's owner; this handler replaces the native damage
             // RPC for tagged hits.
+            registered.Add(view, target);
             view.Register<ZPackage>(DamageRpc, (sender, packet) => ReceiveDamage(target, sender, packet));
         }
         RegisterRouter();

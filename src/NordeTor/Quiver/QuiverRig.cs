@@ -56,10 +56,10 @@ namespace NordeTor.Quiver
             }
             if (!model.gameObject.activeSelf) model.gameObject.SetActive(true);
             Plugin plugin=Plugin.Instance;ApprovedFit.Pose pose=ApprovedFit.For("Quiver");
-            // The pose position passes through bodyToMount, while rotation and scale are applied
+            // The pose position and rotation pass through bodyToMount, while scale is applied
             // directly in mount space.
             model.localPosition = bodyToMount.MultiplyPoint3x4(pose.Position);
-            model.localRotation = Quaternion.Euler(pose.Rotation); model.localScale = Vector3.one * pose.Scale;
+            model.localRotation = bodyToMount.rotation * Quaternion.Euler(pose.Rotation); model.localScale = Vector3.one * pose.Scale;
             arrows.MotionEnabled = plugin.Sway.Value;
             // The local player binds straight to the live inventory and never reads the networked
             // slot data.

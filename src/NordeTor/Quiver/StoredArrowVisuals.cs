@@ -28,7 +28,7 @@ namespace NordeTor.Quiver
     private float nextRefresh;
     private Vector3 previousPosition, previousVelocity;
     private Quaternion previousRotation;
-    private bool sampled;
+    private bool sampled, velocityKnown;
     public bool MotionEnabled = true, ProjectileTipFacesForward = true;
 
     private sealed class Arrow
@@ -104,7 +104,7 @@ namespace NordeTor.Quiver
       Quaternion holderRotation = Quaternion.FromToRotation(tipForward ? Vector3.forward : Vector3.back, Vector3.down);
       // The pivot is the tail end; after the rotation the tip points down, so the arrow hangs from
       // its tail.
-      Vector3 tailPivot = new Vector3(bounds.center.x, bounds.center.y, tipForward ? bounds.max.z : bounds.min.z);
+      Vector3 tailPivot = new Vector3(bounds.center.x, bounds.center.y, tipForward ? bounds.min.z : bounds.max.z);
       holder.localRotation = holderRotation;
       holder.localScale = holderScale;
       // Shifts the holder so the scaled and rotated tail point lands on the pivot origin.
@@ -135,6 +135,8 @@ namespace NordeTor.Quiver
       if (!sampled || delta <= 0f || delta > .1f || (position - previousPosition).sqrMagnitude > 1f)
       { ResetMotion(position, rotation); return; }
       Vector3 velocity = (position - previousPosition) / delta;
+      // The first velocity after a reset is only a baseline, so steady motion is not read as a jolt.
+      if (!velocityKnown) { previousVelocity = velocity; velocityKnown = true; }
       Vector3 local = transform.InverseTransformDirection((velocity - previousVelocity) / delta);
       (Quaternion.Inverse(previousRotation) * rotation).ToAngleAxis(out float deg, out Vector3 axis);
       // Wraps to -180..180 so a small turn is not read as almost a full one.
@@ -207,7 +209,7 @@ namespace NordeTor.Quiver
     // Disabled or stale simulations restore the fixed pose before the new baseline.
     private void ResetMotion(Vector3 position, Quaternion rotation)
     {
-      sampled = true; previousPosition = position; previousRotation = rotation; previousVelocity = Vector3.zero;
+      sampled = true; velocityKnown = false; previousPosition = position; previousRotation = rotation; previousVelocity = Vector3.zero;
       foreach (var a in arrows) { a.Drive = a.Offset = a.Velocity = Vector2.zero; a.Lift = a.LiftVelocity = 0; Apply(a); }
     }
 

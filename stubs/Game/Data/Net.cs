@@ -309,8 +309,9 @@ public partial class ZNetView : MonoBehaviour
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
 
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
+    // A name is registered once per view; registering it again throws.
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), f);
 
     // Sends to the object's owner; every object lives in this process, so the handler registered here runs.
     public void InvokeRPC(string method, params object[] parameters)
